@@ -1,0 +1,43 @@
+// Stands in for Navisworks: a document holding an in-memory model tree and the current selection.
+using System.Collections.Generic;
+using Autodesk.Navisworks.Api.DocumentParts;
+
+namespace Autodesk.Navisworks.Api
+{
+    public class Document
+    {
+        public Document() { CurrentSelection = new DocumentCurrentSelection(); }
+
+        /// <summary>True while no model is loaded.</summary>
+        public bool IsClear => Models.Count == 0;
+
+        public DocumentModels Models { get; } = new DocumentModels();
+        public DocumentCurrentSelection CurrentSelection { get; }
+    }
+
+    /// <summary>A loaded model file; its root item is the top of its tree.</summary>
+    public class Model
+    {
+        public Model(string sourceFileName, ModelItem rootItem)
+        {
+            SourceFileName = sourceFileName;
+            RootItem = rootItem;
+            rootItem.Model = this;
+        }
+
+        public string SourceFileName { get; }
+        public ModelItem RootItem { get; }
+    }
+}
+
+namespace Autodesk.Navisworks.Api.DocumentParts
+{
+    public class DocumentModels : List<Model>
+    {
+    }
+
+    public class DocumentCurrentSelection
+    {
+        public ModelItemCollection SelectedItems { get; } = new ModelItemCollection();
+    }
+}
