@@ -202,6 +202,10 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             }
             progress.Update(0.97);
 
+            // With no rule there is nothing to write, so no empty profile lands in the Profiler's list.
+            if (rules.Count == 0)
+                return new Report { Parts = leaves.Count, Colored = cls.Count(c => c != ProfileInference.None), Rules = rules, Looks = looks, Leftovers = ProfileInference.Leftovers(cls, pred) };
+
             // 5. Write it. The date is in the name, and a number is added when that name is taken.
             string modelName = !string.IsNullOrWhiteSpace(doc.Title) ? doc.Title : Path.GetFileNameWithoutExtension(doc.FileName ?? "");
             if (string.IsNullOrWhiteSpace(modelName)) modelName = "Model";

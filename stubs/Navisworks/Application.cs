@@ -12,6 +12,39 @@ namespace Autodesk.Navisworks.Api
         public static Document ActiveDocument { get; set; }
 
         public static IApplicationGui Gui { get; set; } = new ApplicationGui();
+
+        /// <summary>The progress of the one long task running, until EndProgress.</summary>
+        public static Progress BeginProgress(string title, string message) => Progress = new Progress(title, message);
+
+        public static void EndProgress() => Progress = null;
+
+        public static Progress Progress { get; private set; }
+    }
+
+    /// <summary>A long task's progress bar; the user (or a test) may cancel it.</summary>
+    public class Progress
+    {
+        public Progress(string title, string message)
+        {
+            Title = title;
+            Message = message;
+        }
+
+        public string Title { get; }
+        public string Message { get; }
+        public double Fraction { get; private set; }
+        public int Updates { get; private set; }
+        public bool IsCanceled { get; private set; }
+
+        /// <summary>Moves the bar to a fraction 0..1; false once canceled.</summary>
+        public bool Update(double fraction)
+        {
+            Fraction = fraction;
+            Updates++;
+            return !IsCanceled;
+        }
+
+        public void Cancel() => IsCanceled = true;
     }
 }
 

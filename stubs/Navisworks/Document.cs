@@ -1,5 +1,6 @@
 // Stands in for Navisworks: a document holding an in-memory model tree and the current selection.
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Navisworks.Api.DocumentParts;
 
 namespace Autodesk.Navisworks.Api
@@ -11,6 +12,8 @@ namespace Autodesk.Navisworks.Api
         /// <summary>True while no model is loaded.</summary>
         public bool IsClear => Models.Count == 0;
 
+        public string Title { get; set; }
+        public string FileName { get; set; }
         public DocumentModels Models { get; } = new DocumentModels();
         public DocumentCurrentSelection CurrentSelection { get; }
     }
@@ -34,6 +37,8 @@ namespace Autodesk.Navisworks.Api.DocumentParts
 {
     public class DocumentModels : List<Model>
     {
+        /// <summary>Every item of every model, each root followed by its descendants in tree order.</summary>
+        public IEnumerable<ModelItem> RootItemDescendantsAndSelf => this.SelectMany(m => m.RootItem.DescendantsAndSelf);
     }
 
     public class DocumentCurrentSelection

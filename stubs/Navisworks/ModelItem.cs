@@ -21,12 +21,58 @@ namespace Autodesk.Navisworks.Api
         public Model Model { get; internal set; }
         public bool HasModel => Model != null;
 
+        /// <summary>The item's shape, null for a group.</summary>
+        public ModelGeometry Geometry { get; set; }
+        public bool HasGeometry => Geometry != null;
+
+        /// <summary>The item, then its descendants depth first.</summary>
+        public IEnumerable<ModelItem> DescendantsAndSelf
+        {
+            get
+            {
+                yield return this;
+                foreach (ModelItem child in Children)
+                    foreach (ModelItem item in child.DescendantsAndSelf)
+                        yield return item;
+            }
+        }
+
         public ModelItem AddChild(ModelItem child)
         {
             child.Parent = this;
             Children.Add(child);
             return child;
         }
+    }
+
+    /// <summary>An item's colour and transparency: as the source file has it, and as shown now.</summary>
+    public class ModelGeometry
+    {
+        public ModelGeometry(Color originalColor, double originalTransparency)
+        {
+            OriginalColor = PermanentColor = originalColor;
+            OriginalTransparency = PermanentTransparency = originalTransparency;
+        }
+
+        public Color OriginalColor { get; }
+        public double OriginalTransparency { get; }
+        public Color PermanentColor { get; internal set; }
+        public double PermanentTransparency { get; internal set; }
+    }
+
+    /// <summary>A colour with channels from 0 to 1.</summary>
+    public class Color
+    {
+        public Color(double r, double g, double b)
+        {
+            R = r;
+            G = g;
+            B = b;
+        }
+
+        public double R { get; }
+        public double G { get; }
+        public double B { get; }
     }
 
     public class ModelItemCollection : List<ModelItem>
@@ -41,6 +87,9 @@ namespace Autodesk.Navisworks.Api
 
         public DataProperty FindPropertyByDisplayName(string categoryDisplayName, string propertyDisplayName) =>
             FindCategoryByDisplayName(categoryDisplayName)?.Properties.FindPropertyByDisplayName(propertyDisplayName);
+
+        public DataProperty FindPropertyByName(string categoryName, string propertyName) =>
+            FindCategoryByName(categoryName)?.Properties.FindPropertyByName(propertyName);
     }
 
     public class PropertyCategory
