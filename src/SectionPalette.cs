@@ -370,7 +370,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 // With the list open, nothing is applied here, so a mouse choice is applied once,
                 // by DropDownClosed. The _syncing check stops Refresh's own SelectedIndex writes
                 // from applying a cut.
-                if (!_syncing && !row.Cut.IsDropDownOpen && row.Cut.SelectedIndex >= 0)
+                // "Custom" has no cut, so it is not applied.
+                if (!_syncing && !row.Cut.IsDropDownOpen && row.Cut.SelectedIndex >= 0 && row.Cut.SelectedIndex < Cuts.Length)
                 {
                     ApplyCut(i, Cuts[row.Cut.SelectedIndex]);
                 }

@@ -2,14 +2,31 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using System.Linq;
+using System.Reflection;
 using Autodesk.Navisworks.Api.ApplicationParts;
+using Autodesk.Navisworks.Api.Plugins;
 
 namespace Autodesk.Navisworks.Api
 {
     public static class Application
     {
+        private static Document _activeDocument;
+
         /// <summary>The open document; the host program (or a test) sets it.</summary>
-        public static Document ActiveDocument { get; set; }
+        public static Document ActiveDocument
+        {
+            get => _activeDocument;
+            set
+            {
+                _activeDocument = value;
+                ActiveDocumentChanged?.Invoke(null, EventArgs.Empty);
+            }
+        }
+
+        public static event EventHandler<EventArgs> ActiveDocumentChanged;
+
+        public static ApplicationPlugins Plugins { get; } = new ApplicationPlugins();
 
         public static IApplicationGui Gui { get; set; } = new ApplicationGui();
 
@@ -50,6 +67,51 @@ namespace Autodesk.Navisworks.Api
 
 namespace Autodesk.Navisworks.Api.ApplicationParts
 {
+    /// <summary>The plugins of the loaded assemblies, found from their [Plugin] attributes.</summary>
+    public class ApplicationPlugins
+    {
+        private readonly Dictionary<string, PluginRecord> _records = new Dictionary<string, PluginRecord>();
+
+        public IEnumerable<PluginRecord> PluginRecords
+        {
+            get
+            {
+                foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+                {
+                    Type[] types;
+                    try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                    foreach (Type type in types)
+                    {
+                        PluginRecord record = Record(type);
+                        if (record != null) yield return record;
+                    }
+                }
+            }
+        }
+
+        /// <summary>The record of a plugin class; null for other classes and for one that fails to load.</summary>
+        private PluginRecord Record(Type type)
+        {
+            try
+            {
+                var attribute = type.GetCustomAttribute<PluginAttribute>();
+                if (attribute == null || type.IsAbstract || !typeof(Plugin).IsAssignableFrom(type)) return null;
+                string id = attribute.Name + "." + attribute.DeveloperId;
+                if (!_records.TryGetValue(id, out PluginRecord record))
+                    _records[id] = record = typeof(ToolPlugin).IsAssignableFrom(type)
+                        ? new ToolPluginRecord(type, attribute)
+                        : new PluginRecord(type, attribute);
+                return record;
+            }
+            catch (TypeLoadException)
+            {
+                return null;
+            }
+        }
+
+        public PluginRecord FindPlugin(string id) => PluginRecords.FirstOrDefault(r => r.Id == id);
+    }
+
     public interface IApplicationGui
     {
         IWin32Window MainWindow { get; }

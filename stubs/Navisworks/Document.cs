@@ -16,7 +16,14 @@ namespace Autodesk.Navisworks.Api
         public string FileName { get; set; }
         public DocumentModels Models { get; } = new DocumentModels();
         public DocumentCurrentSelection CurrentSelection { get; }
+        public DocumentCurrentViewpoint CurrentViewpoint { get; } = new DocumentCurrentViewpoint();
+        public DocumentTool Tool { get; } = new DocumentTool();
+        public DocumentSavedViewpoints SavedViewpoints { get; } = new DocumentSavedViewpoints();
+        public Units Units { get; set; } = Units.Feet;
+        public View ActiveView { get; set; } = new View();
     }
+
+    public enum Units { Meters, Centimeters, Millimeters, Feet, Inches, Yards, Kilometers, Micrometers, Mils, Microinches, Miles }
 
     /// <summary>A loaded model file; its root item is the top of its tree.</summary>
     public class Model
@@ -38,6 +45,8 @@ namespace Autodesk.Navisworks.Api.DocumentParts
     public class DocumentModels : List<Model>
     {
         /// <summary>Every item of every model, each root followed by its descendants in tree order.</summary>
+        public IEnumerable<ModelItem> RootItems => this.Select(m => m.RootItem);
+
         public IEnumerable<ModelItem> RootItemDescendantsAndSelf => this.SelectMany(m => m.RootItem.DescendantsAndSelf);
     }
 

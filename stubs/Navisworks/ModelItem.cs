@@ -56,6 +56,7 @@ namespace Autodesk.Navisworks.Api
 
         public Color OriginalColor { get; }
         public double OriginalTransparency { get; }
+        public BoundingBox3D BoundingBox { get; set; } = new BoundingBox3D();
         public Color PermanentColor { get; internal set; }
         public double PermanentTransparency { get; internal set; }
     }
@@ -77,6 +78,15 @@ namespace Autodesk.Navisworks.Api
 
     public class ModelItemCollection : List<ModelItem>
     {
+        /// <summary>The box around the geometry of the items and everything under them.</summary>
+        public BoundingBox3D BoundingBox()
+        {
+            var box = new BoundingBox3D();
+            foreach (ModelItem item in this)
+                foreach (ModelItem part in item.DescendantsAndSelf)
+                    if (part.HasGeometry) box = box.Extend(part.Geometry.BoundingBox);
+            return box;
+        }
     }
 
     public class PropertyCategoryCollection : List<PropertyCategory>

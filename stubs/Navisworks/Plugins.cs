@@ -19,3 +19,73 @@ namespace Autodesk.Navisworks.Api.Plugins
         public string ToolTip { get; set; }
     }
 }
+
+namespace Autodesk.Navisworks.Api.Plugins
+{
+    /// <summary>Every plugin the host creates from its attributes.</summary>
+    public abstract class Plugin
+    {
+    }
+
+    /// <summary>A tool that takes the 3D view's mouse and keys while it is the current tool.</summary>
+    public abstract class ToolPlugin : Plugin
+    {
+        public virtual bool MouseDown(View view, KeyModifiers modifiers, ushort button, int x, int y, double timeOffset) => false;
+        public virtual bool KeyDown(View view, KeyModifiers modifier, ushort key, double timeOffset) => false;
+        public virtual bool ContextMenu(View view, int x, int y) => false;
+    }
+
+    /// <summary>A pane the host docks; it asks the plugin for the control to show.</summary>
+    public abstract class DockPanePlugin : Plugin
+    {
+        public bool Visible { get; set; }
+        public abstract System.Windows.Forms.Control CreateControlPane();
+        public abstract void DestroyControlPane(System.Windows.Forms.Control pane);
+        public virtual void OnVisibleChanged() { }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DockPanePluginAttribute : Attribute
+    {
+        public DockPanePluginAttribute(int preferredWidth, int preferredHeight)
+        {
+            PreferredWidth = preferredWidth;
+            PreferredHeight = preferredHeight;
+        }
+
+        public int PreferredWidth { get; }
+        public int PreferredHeight { get; }
+        public bool AutoScroll { get; set; }
+        public int MinimumWidth { get; set; }
+        public int MinimumHeight { get; set; }
+    }
+
+    /// <summary>A plugin the host knows of, found by "name.developerId"; it creates the plugin once.</summary>
+    public class PluginRecord
+    {
+        private readonly Type _type;
+
+        internal PluginRecord(Type type, PluginAttribute attribute)
+        {
+            _type = type;
+            Id = attribute.Name + "." + attribute.DeveloperId;
+            DisplayName = attribute.DisplayName ?? attribute.Name;
+        }
+
+        public string Id { get; }
+        public string DisplayName { get; }
+        public Plugin LoadedPlugin { get; private set; }
+        public bool IsLoaded => LoadedPlugin != null;
+
+        public Plugin LoadPlugin() => LoadedPlugin ??= (Plugin)Activator.CreateInstance(_type);
+    }
+
+    public class ToolPluginRecord : PluginRecord
+    {
+        internal ToolPluginRecord(Type type, PluginAttribute attribute) : base(type, attribute) { }
+
+        public new ToolPlugin LoadedPlugin => (ToolPlugin)base.LoadedPlugin;
+
+        public new ToolPlugin LoadPlugin() => (ToolPlugin)base.LoadPlugin();
+    }
+}

@@ -1,0 +1,34 @@
+// Stands in for Navisworks: the 3D view and what lies under a point of it. The stand-in draws
+// nothing, so nothing lies under the cursor unless a subclass (a test's scene) says what does.
+using System;
+
+namespace Autodesk.Navisworks.Api
+{
+    [Flags]
+    public enum KeyModifiers { None = 0, Shift = 1, Ctrl = 2, Alt = 4 }
+
+    [Flags]
+    public enum PickPrimitives { None = 0, Face = 1, Edge = 2, Vertex = 4, Point = 8 }
+
+    public class PickItemResult
+    {
+        public PickItemResult(ModelItem modelItem, Point3D point, UnitVector3D normal)
+        {
+            ModelItem = modelItem;
+            Point = point;
+            Normal = normal;
+        }
+
+        public ModelItem ModelItem { get; }
+        public Point3D Point { get; }
+        public UnitVector3D Normal { get; }
+    }
+
+    public class View
+    {
+        public virtual PickItemResult PickItemFromPoint(int x, int y) => null;
+
+        public virtual PickItemResult PickItemFromPoint(int x, int y, int pixelWidth, bool closestOnly, PickPrimitives primitives) =>
+            PickItemFromPoint(x, y);
+    }
+}
