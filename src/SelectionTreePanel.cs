@@ -12,6 +12,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Autodesk.Navisworks.Api;
+using Color = System.Windows.Media.Color;
+using Cursor = System.Windows.Input.Cursor;
+using GroupItem = Autodesk.Navisworks.Api.GroupItem;
 using WinForms = System.Windows.Forms;
 
 namespace FENTAREN.Navisworks.ElementIdGrabber
@@ -716,6 +719,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // Everything is collapsed first, so "Level n" shows exactly n levels, not n on top of
             // what was open.
             foreach (TreeNode n in AllLoaded()) n.IsExpanded = false;
+            // Flattened now, so ExpandDeep counts from the collapsed rows.
+            Flatten();
             ExpandDeep(_roots, level);
         }
 
@@ -1669,8 +1674,9 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // Stepping covers only the shown matches, because only they have rows in _matchNodes.
             List<ModelItem> list = _matches.Take(MaxShownMatches).ToList();
             // list.Count is added so a step of -1 stays non-negative. With 5 matches, stepping
-            // back from index 0 gives (0 - 1 + 5) % 5 = 4, the last match.
-            _matchIndex = (_matchIndex + dir + list.Count) % list.Count;
+            // back from index 0 gives (0 - 1 + 5) % 5 = 4, the last match. With no current match
+            // the first step lands on the first or the last.
+            _matchIndex = _matchIndex < 0 ? (dir > 0 ? 0 : list.Count - 1) : (_matchIndex + dir + list.Count) % list.Count;
             TreeNode n = _matchNodes[list[_matchIndex]];
             SelectRows(new[] { n });     // selects the element, same as clicking the row, and carries it into the 3D view
             _anchor = n;

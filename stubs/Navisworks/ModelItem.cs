@@ -1,14 +1,19 @@
 // Stands in for Navisworks: the items of a model tree and their properties.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Navisworks.Api
 {
     public class ModelItem
     {
+        /// <summary>Like the host's items, each carries its name as the Item/Name property.</summary>
         public ModelItem(string displayName, string classDisplayName = null)
         {
             DisplayName = displayName;
             ClassDisplayName = classDisplayName;
+            var item = new PropertyCategory(PropertyCategoryNames.Item, "Item");
+            item.Properties.Add(new DataProperty(DataPropertyNames.ItemName, "Name", VariantData.FromDisplayString(displayName ?? "")));
+            PropertyCategories.Add(item);
         }
 
         public string DisplayName { get; }
@@ -20,6 +25,13 @@ namespace Autodesk.Navisworks.Api
         /// <summary>Set on the root item of a loaded model.</summary>
         public Model Model { get; internal set; }
         public bool HasModel => Model != null;
+
+        public bool IsLayer { get; set; }
+        public bool IsComposite { get; set; }
+        public bool IsInsert { get; set; }
+        public bool IsCollection { get; set; }
+        public bool IsHidden { get; internal set; }
+        public bool IsRequired { get; internal set; }
 
         /// <summary>The item's shape, null for a group.</summary>
         public ModelGeometry Geometry { get; set; }
@@ -78,6 +90,32 @@ namespace Autodesk.Navisworks.Api
 
     public class ModelItemCollection : List<ModelItem>
     {
+        public ModelItemCollection() { }
+
+        public ModelItemCollection(ModelItemCollection items) : base(items) { }
+
+        /// <summary>The first item, null when there is none.</summary>
+        public ModelItem First => Count == 0 ? null : this[0];
+
+        /// <summary>
+        /// Becomes everything in the document that is not held: the largest items that neither
+        /// are, hold nor lie under a held item.
+        /// </summary>
+        public void Invert(Document document)
+        {
+            var held = new HashSet<ModelItem>(this);
+            var inverse = new List<ModelItem>();
+            void Visit(ModelItem item)
+            {
+                if (held.Contains(item)) return;
+                if (!item.DescendantsAndSelf.Any(held.Contains)) { inverse.Add(item); return; }
+                foreach (ModelItem child in item.Children) Visit(child);
+            }
+            foreach (ModelItem root in document.Models.RootItems) Visit(root);
+            Clear();
+            AddRange(inverse);
+        }
+
         /// <summary>The box around the geometry of the items and everything under them.</summary>
         public BoundingBox3D BoundingBox()
         {
@@ -100,6 +138,18 @@ namespace Autodesk.Navisworks.Api
 
         public DataProperty FindPropertyByName(string categoryName, string propertyName) =>
             FindCategoryByName(categoryName)?.Properties.FindPropertyByName(propertyName);
+    }
+
+    /// <summary>Internal names of the categories every item carries.</summary>
+    public static class PropertyCategoryNames
+    {
+        public const string Item = "LcOaNode";
+    }
+
+    /// <summary>Internal names of the properties every item carries.</summary>
+    public static class DataPropertyNames
+    {
+        public const string ItemName = "LcOaSceneBaseUserName";
     }
 
     public class PropertyCategory

@@ -30,5 +30,8 @@ namespace Autodesk.Navisworks.Api
 
         public virtual PickItemResult PickItemFromPoint(int x, int y, int pixelWidth, bool closestOnly, PickPrimitives primitives) =>
             PickItemFromPoint(x, y);
+
+        /// <summary>The stand-in has no camera to move, so zooming to the selection changes nothing.</summary>
+        public void FocusOnCurrentSelection() { }
     }
 }

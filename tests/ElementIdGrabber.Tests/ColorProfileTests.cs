@@ -96,7 +96,7 @@ namespace ElementIdGrabber.Tests
             var root = new ModelItem("Odd.nwd");
             var doc = new Document { Title = "Odd" };
             doc.Models.Add(new Model("Odd.nwd", root));
-            for (int i = 0; i < 20; i++) root.AddChild(Part("Part", i % 2 == 0 ? Red : Blue));
+            for (int i = 0; i < 20; i++) root.AddChild(Part("Part " + i, i % 2 == 0 ? Red : Blue));
             string folder = ColorCapture.ProfilerFolder();
             int before = Directory.Exists(folder) ? Directory.GetFiles(folder).Length : 0;
 
