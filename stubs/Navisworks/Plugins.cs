@@ -27,12 +27,31 @@ namespace Autodesk.Navisworks.Api.Plugins
     {
     }
 
-    /// <summary>A tool that takes the 3D view's mouse and keys while it is the current tool.</summary>
-    public abstract class ToolPlugin : Plugin
+    /// <summary>
+    /// Sees the 3D view's mouse and keys before the current tool. Buttons: 1 is left, 3 is right;
+    /// returning true consumes the event.
+    /// </summary>
+    public abstract class InputPlugin : Plugin
     {
-        public virtual bool MouseDown(View view, KeyModifiers modifiers, ushort button, int x, int y, double timeOffset) => false;
         public virtual bool KeyDown(View view, KeyModifiers modifier, ushort key, double timeOffset) => false;
+        public virtual bool MouseDown(View view, KeyModifiers modifiers, ushort button, int x, int y, double timeOffset) => false;
+        public virtual bool MouseDrag(View view, KeyModifiers modifiers, int x, int y, double timeOffset) => false;
+        public virtual bool MouseUp(View view, KeyModifiers modifiers, ushort button, int x, int y, double timeOffset) => false;
+        public virtual bool MouseMove(View view, KeyModifiers modifiers, int x, int y, double timeOffset) => false;
+        public virtual Cursor GetCursor(View view, KeyModifiers modifier) => Cursor.Default;
+    }
+
+    /// <summary>A tool that takes the 3D view's mouse and keys while it is the current tool.</summary>
+    public abstract class ToolPlugin : InputPlugin
+    {
         public virtual bool ContextMenu(View view, int x, int y) => false;
+        public virtual void OverlayRender(View view, Graphics graphics) { }
+    }
+
+    /// <summary>Draws over the 3D view each time it is redrawn.</summary>
+    public abstract class RenderPlugin : Plugin
+    {
+        public virtual void OverlayRender(View view, Graphics graphics) { }
     }
 
     /// <summary>A pane the host docks; it asks the plugin for the control to show.</summary>

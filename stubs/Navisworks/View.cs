@@ -24,8 +24,49 @@ namespace Autodesk.Navisworks.Api
         public UnitVector3D Normal { get; }
     }
 
+    public enum Cursor { Default, Pan }
+
+    [Flags]
+    public enum ViewRedrawRequests { Render = 1, OverlayRender = 2 }
+
+    public class Point2D
+    {
+        public Point2D(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public double X { get; }
+        public double Y { get; }
+    }
+
     public class View
     {
+        private string _redlines = "";
+
+        public int Width { get; set; } = 800;
+        public int Height { get; set; } = 600;
+
+        /// <summary>Redraws asked for since the view was made, by kind.</summary>
+        public ViewRedrawRequests RedrawsRequested { get; private set; }
+        public int RedrawCount { get; private set; }
+
+        public void RequestDelayedRedraw(ViewRedrawRequests requests)
+        {
+            RedrawsRequested |= requests;
+            RedrawCount++;
+        }
+
+        /// <summary>The markups drawn on the view, as the host's redline JSON.</summary>
+        public string GetRedlines() => _redlines;
+
+        public bool TrySetRedlines(string json)
+        {
+            _redlines = json ?? "";
+            return true;
+        }
+
         public virtual PickItemResult PickItemFromPoint(int x, int y) => null;
 
         public virtual PickItemResult PickItemFromPoint(int x, int y, int pixelWidth, bool closestOnly, PickPrimitives primitives) =>
