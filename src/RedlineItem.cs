@@ -16,5 +16,10 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         /// </summary>
         public string Kind;
         public int Index;
+
+        /// <summary>
+        /// The markup group the mark-up was put in, kept on its JSON node; null when it is in none.
+        /// </summary>
+        public string Group => Node != null && Node.TryGetValue("Group", out object g) ? g as string : null;
     }
 }

@@ -25,13 +25,13 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             var tools = new WrapPanel();
             var done = Btn("\xE8B0", "Done", false, "Back to the Select tool");
             done.Margin = new System.Windows.Thickness(0, 0, 3, 3);
-            done.Click += (s, e) => MarkupTools.Select();
+            done.Click += (s, e) => SetTool(Tool.Select, null);
             foreach (var tool in Markups)
             {
                 var t = tool;
                 var button = Btn(t.Glyph, t.Label, false, t.Label + " markup on the current saved view");
                 button.Margin = new System.Windows.Thickness(0, 0, 3, 3);
-                button.Click += (s, e) => MarkupTools.Start(t, t.Tool == _newTool);
+                button.Click += (s, e) => SetTool(t.Tool, t.Label);
                 // The buttons are kept by tool so they can be found again from the tool alone.
                 _markupButtons[t.Tool] = button;
                 tools.Children.Add(button);
@@ -40,7 +40,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             var convert = Btn("\xE753", "Convert to cloud", false,
                 "Turn the selected markups into a cloud (lines follow their path, an ellipse its shape, anything else gets a cloud around it). Nothing selected: drag a box around the markups in the model first.");
             convert.Margin = new System.Windows.Thickness(0, 0, 3, 3);
-            convert.Click += (s, e) => ConvertSelected();
+            convert.Click += (s, e) => ConvertButton();
             tools.Children.Add(convert);
             stack.Children.Add(tools);
 
@@ -136,13 +136,13 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             var actions = new DockPanel { Margin = new System.Windows.Thickness(0, 8, 0, 3) };
 
             var delete = Btn("\xE74D", "Delete", false, "Delete the selected markups");
-            delete.Click += (s, e) => DeleteSelected();
+            delete.Click += (s, e) => DeleteMarkups();
             // Right-docked children stack inward from the right edge in the order they are added,
             // so the buttons read Move, All, Undo, Delete from left to right.
             DockPanel.SetDock(delete, System.Windows.Controls.Dock.Right);
             actions.Children.Add(delete);
             var undo = Btn("\xE7A7", "Undo", false, "Undo the last markup change on this view (press again to go further back)");
-            undo.Click += (s, e) => UndoLast();
+            undo.Click += (s, e) => UndoMarkups();
             DockPanel.SetDock(undo, System.Windows.Controls.Dock.Right);
             actions.Children.Add(undo);
             var all = Btn("\xE8B3", "All", false, "Select every markup on this view");
@@ -150,7 +150,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             DockPanel.SetDock(all, System.Windows.Controls.Dock.Right);
             actions.Children.Add(all);
             var move = Btn("\xE7C2", "Move", false, "Move the selected markups: drag in the model (or use the arrow keys here)");
-            move.Click += (s, e) => BeginMove();
+            move.Click += (s, e) => StartMove();
             DockPanel.SetDock(move, System.Windows.Controls.Dock.Right);
             actions.Children.Add(move);
             _markupHead = Label("Markups on this view", Sub, null);
@@ -228,11 +228,14 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                     _markupList.SelectedItems.Clear();
                     _markupList.SelectedItems.Add(row);
                 }
+                _alignTo = row?.Tag as RedlineItem;
                 var picked = SelectedMarkups();
                 int count = picked.Count;
                 string word = "markup" + (count == 1 ? "" : "s");
 
                 var menu = new ContextMenu();
+                FillMarkupMenu(menu);
+                menu.Items.Add(new Separator());
                 var members = new List<System.Collections.Generic.KeyValuePair<string, int[]>>
                 {
                     new System.Collections.Generic.KeyValuePair<string, int[]>("Default", null)
@@ -287,13 +290,13 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             _markupText.ToolTip = "Words on the selected Text or Tag markup. Saves when you click away.";
             // The text is saved both on losing focus and on Enter, so it can be saved twice.
             // SetSelectedText is given the same text each time.
-            _markupText.LostKeyboardFocus += (s, e) => SetSelectedText(_markupText.Text);
-            _markupText.KeyDown += (s, e) => { if (e.Key == System.Windows.Input.Key.Enter) SetSelectedText(_markupText.Text); };
+            _markupText.LostKeyboardFocus += (s, e) => CommitMarkupText();
+            _markupText.KeyDown += (s, e) => { if (e.Key == System.Windows.Input.Key.Enter) CommitMarkupText(); };
             text.Children.Add(_markupText);
             stack.Children.Add(text);
 
             _markupBar = Section("Markup", StretchList(stack, _markupList), _markupOpen,
-                open => _markupOpen = open, out _markupTitle);
+                open => { _markupOpen = open; LayoutRows(); SaveSettings(); }, out _markupTitle);
             return _markupBar;
         }
 
@@ -414,7 +417,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 _markups.GatherCustomClouds(LoadCustomClouds(view.Guid));
                 // Clouds in the view are read separately and added to the list.
                 foreach (var native in RedlineInterop.ReadClouds(view))
-                    _markups.AddCloud(native.Outline, native.R, native.G, native.B, native.Weight);
+                    _markups.AddCloud(native.Points, native.R, native.G, native.B, native.Thickness);
 
                 if (_markupTitle != null)
                     _markupTitle.Text = "Markup" + (_markups.Items.Count > 0 ? "  ·  " + _markups.Items.Count + " on this view" : "");
@@ -703,6 +706,191 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // Picture only: the markups themselves are not changed here.
             _reshapePreview = picked.Select(m => ClosedOutline(m, toPx)).ToList();
             MarkupOverlay.Redraw();
+        }
+    
+        // ---------- The cloud shape boxes ----------
+
+        System.Windows.Controls.Grid _cloudGrid;
+        List<(System.Windows.Controls.TextBlock, System.Windows.Controls.ComboBox)> _cloudPairs;
+        System.Windows.Controls.ComboBox _arcBox, _majorBox, _minorBox;
+
+        /// <summary>One labelled shape box in the cloud grid.</summary>
+        void CloudControl(string text, System.Windows.Controls.ComboBox box)
+        {
+            var label = Label(text, Sub, new System.Windows.Thickness(10, 0, 6, 0));
+            label.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            box.Margin = new System.Windows.Thickness(0, 0, 0, 2);
+            _cloudGrid.Children.Add(label);
+            _cloudGrid.Children.Add(box);
+            _cloudPairs.Add((label, box));
+        }
+
+        /// <summary>
+        /// The shape boxes in one row, or stacked when the row can't hold them beside the color
+        /// and thickness. The first layout has nothing measured yet, so it is one row.
+        /// </summary>
+        void FitCloudControls(bool first)
+        {
+            void Arrange(bool oneRow)
+            {
+                for (int i = 0; i < _cloudPairs.Count; i++)
+                {
+                    var (label, box) = _cloudPairs[i];
+                    Grid.SetRow(label, oneRow ? 0 : i);
+                    Grid.SetRow(box, oneRow ? 0 : i);
+                    Grid.SetColumn(label, oneRow ? 2 * i : 0);
+                    Grid.SetColumn(box, oneRow ? 2 * i + 1 : 1);
+                    label.HorizontalAlignment = oneRow ? System.Windows.HorizontalAlignment.Left : System.Windows.HorizontalAlignment.Right;
+                }
+            }
+            Arrange(true);
+            if (first || !(_cloudGrid.Parent is DockPanel row)) return;
+            double wanted = 2;
+            foreach (System.Windows.UIElement child in row.Children)
+            {
+                child.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+                wanted += child.DesiredSize.Width;
+            }
+            if (row.ActualWidth < wanted) Arrange(false);
+        }
+
+        /// <summary>The bump size from the boxes, kept for the next session.</summary>
+        void SetCloud()
+        {
+            if (_majorBox.SelectedItem is int major) _major = major;
+            if (_minorBox.SelectedItem is int minor) _minor = minor;
+            SaveSettings();
+        }
+
+        // ---------- Color and thickness: the selection's, or the default for new markups ----------
+
+        void SetColor(System.Drawing.Color c)
+        {
+            if (_markupList.SelectedItems.Count > 0 && !Drawing())
+                EditMarkups(m => RedlineJson.SetColor(m, c.R, c.G, c.B), "Recolored to " + ColorName(c));
+            else SetDefaultColor(c);
+        }
+
+        void SetThickness(int t)
+        {
+            if (_markupList.SelectedItems.Count > 0 && !Drawing())
+                EditMarkups(m => RedlineJson.SetThickness(m, t), "Thickness " + t);
+            else SetDefaultThickness(t);
+        }
+
+        // ---------- Moving by the arrow keys ----------
+
+        /// <summary>A click in the list lets go of the arrows: a pending nudge is written and the move ends.</summary>
+        void MoveChanged()
+        {
+            if (!_moving) return;
+            FlushNudge();
+            EndMove("Done moving.");
+        }
+
+        /// <summary>Enter keeps what the arrows did; Esc drops the nudge not yet written.</summary>
+        void FinishMove(bool commit)
+        {
+            if (commit) FlushNudge();
+            else
+            {
+                _nudgeTimer?.Stop();
+                _nudgeItems = null;
+                _nudgeX = _nudgeY = 0;
+            }
+            EndMove(commit ? "Done moving." : "Move canceled.");
+        }
+
+        /// <summary>
+        /// While moving, an arrow nudges the selected markups 5 px (25 with Ctrl); dy is +1 for
+        /// up. Otherwise the key is left to the list.
+        /// </summary>
+        bool Nudge(int dx, int dy)
+        {
+            if (!_moving || _markupList.SelectedItems.Count == 0) return false;
+            int step = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) != 0 ? 25 : 5;
+            QueueNudge(dx * step, -dy * step);
+            return true;
+        }
+
+        /// <summary>The markup row a click landed in: the list item whose Tag is the markup.</summary>
+        System.Windows.FrameworkElement MarkupRowAt(System.Windows.DependencyObject d)
+        {
+            while (d != null && !(d is System.Windows.FrameworkElement f && f.Tag is RedlineItem && _markupList.Items.Contains(f)))
+                d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+            return d as System.Windows.FrameworkElement;
+        }
+
+        MenuItem MenuItemOf(string text, bool isChecked, Action act)
+        {
+            var item = new MenuItem { Header = text, IsChecked = isChecked };
+            item.Click += (s, e) => act();
+            return item;
+        }
+
+        // ---------- Markup groups ----------
+        // A group is a name kept on each markup's node with a color and thickness, written as
+        // { 0xRRGGBB, thickness }. The statuses are the comment statuses, each with its own style.
+
+        // The style of each comment status, in the order of Statuses.
+        static readonly int[][] StatusStyles = { new[] { 0xFF0000, 3 }, new[] { 0xFFA500, 3 }, new[] { 0x00A000, 2 }, new[] { 0x808080, 1 } };
+
+        /// <summary>The right-clicked markup, which the others line up to.</summary>
+        RedlineItem _alignTo;
+
+        IEnumerable<KeyValuePair<string, int[]>> StatusMenus() =>
+            Statuses.Select((s, i) => new KeyValuePair<string, int[]>(s.ToString(), StatusStyles[i]));
+
+        static bool NoGroup(RedlineItem m) => string.IsNullOrEmpty(m.Group);
+
+        /// <summary>A group's style; empty when nothing names it.</summary>
+        int[] GroupStyles(string name) => GroupStyles(name, out int[] styles) ? styles : new int[0];
+
+        /// <summary>
+        /// A group's style: Default is black at thickness 1, a status has its own, and any other
+        /// group takes the style of a markup on this view that is in it.
+        /// </summary>
+        bool GroupStyles(string name, out int[] styles)
+        {
+            styles = string.Equals(name, "Default", StringComparison.OrdinalIgnoreCase) ? new[] { 0x000000, 1 }
+                : StatusMenus().Where(s => string.Equals(s.Key, name, StringComparison.OrdinalIgnoreCase)).Select(s => s.Value).FirstOrDefault();
+            var member = styles == null ? _markups?.Items.FirstOrDefault(m => string.Equals(m.Group, name, StringComparison.OrdinalIgnoreCase)) : null;
+            if (member != null && RedlineJson.TryGetColor(member, out byte r, out byte g, out byte b))
+                styles = new[] { (r << 16) | (g << 8) | b, RedlineJson.GetThickness(member) ?? 1 };
+            return styles != null;
+        }
+
+        /// <summary>Puts the selected markups in the group (Default: in none) and gives them its style.</summary>
+        void SetGroup(string name, int[] styles)
+        {
+            bool none = string.Equals(name, "Default", StringComparison.OrdinalIgnoreCase);
+            EditMarkups(m =>
+            {
+                if (none) m.Node.Remove("Group"); else m.Node["Group"] = name;
+                RedlineJson.SetColor(m, (byte)(styles[0] >> 16), (byte)(styles[0] >> 8), (byte)styles[0]);
+                RedlineJson.SetThickness(m, styles[1]);
+            }, "Put in " + name);
+        }
+
+        /// <summary>
+        /// Lines the selected markups up with the right-clicked one: a row spread sideways gets
+        /// its centres on one height, a column on one x.
+        /// </summary>
+        void AlignSelected()
+        {
+            var picked = SelectedMarkups();
+            var anchor = picked.Contains(_alignTo) ? _alignTo : picked.FirstOrDefault();
+            if (anchor == null || picked.Count < 2) return;
+            (double X, double Y) Centre(RedlineItem m)
+            {
+                var pts = RedlineJson.PointsOf(m);
+                return pts.Count == 0 ? (0, 0) : ((pts.Min(p => p.X) + pts.Max(p => p.X)) / 2, (pts.Min(p => p.Y) + pts.Max(p => p.Y)) / 2);
+            }
+            var centres = picked.ToDictionary(m => m, Centre);
+            bool row = centres.Values.Max(c => c.X) - centres.Values.Min(c => c.X) >= centres.Values.Max(c => c.Y) - centres.Values.Min(c => c.Y);
+            var to = centres[anchor];
+            EditMarkups(m => RedlineJson.Translate(new[] { m }, row ? 0 : to.X - centres[m].X, row ? to.Y - centres[m].Y : 0),
+                "Lined up " + (row ? "in a row" : "in a column"));
         }
     }
 }

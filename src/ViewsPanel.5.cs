@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Autodesk.Navisworks.Api;
 using NavisApp = Autodesk.Navisworks.Api.Application;
+using GroupItem = Autodesk.Navisworks.Api.GroupItem;
 
 namespace FENTAREN.Navisworks.ElementIdGrabber
 {
@@ -108,7 +109,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // Expanded folders are remembered by guid before the items are cleared, so the new
             // nodes can open the same way.
             foreach (TreeViewItem n in AllItems())
-                if (n.IsExpanded && n.Tag is Guid g) _expanded.Add(g);
+                if (n.Tag is Guid g) { if (n.IsExpanded) _expanded.Add(g); else _expanded.Remove(g); }
             string filter = (_search?.Text ?? "").Trim();
             Guid current = Guid.Empty;
             // Reading the current viewpoint can throw. It is then taken as none.
@@ -303,17 +304,18 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             Item(menu, "Rename", "\uE8AC", () => { SelectNode(g); BeginRename(node); }, "F2");
             Item(menu, "Duplicate", "\uE8C8", () => Duplicate(g));
             menu.Items.Add(new System.Windows.Controls.Separator());
-            Item(menu, "New view here", "\uE710", () => { SelectNode(g); NewView(); });
+            Item(menu, "New view here", "\uE710", () => { SelectNode(g); NewView(true); });
             Item(menu, "New folder here", "\uE8F4", NewFolder);
             if (!isGroup)
             {
                 Item(menu, "Add comment", "\uE90A", () => { SelectNode(g); NewComment(); });
-                Item(menu, "Edit markups", "\uE70F", () => { SelectNode(g); if (LoadMarkups()) SelectTool(0); });
+                Item(menu, "Edit markups", "\uE70F", () => { SelectNode(g); LoadMarkups(); _markupList.Focus(); });
             }
             // This copies the names of the whole picked set, not just the right-clicked node.
-            Item(menu, "Copy name", "\uE8C8", () => SetClipboard(Picked().Select(Name).Where(n => n != null)));
+            Item(menu, "Copy name", "\uE8C8", () => SetClipboard(Picked().Select(x => Resolve(x)?.DisplayName).Where(n => n != null)));
             menu.Items.Add(new System.Windows.Controls.Separator());
             Item(menu, "Delete", "\uE74D", () => { SelectNode(g); DeleteClicked(); }, "Del");
+            AddViewpointItems(menu, Resolve(g));
             return menu;
         }
 
@@ -585,6 +587,29 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                     if (guids.Contains(p.Guid)) return false;
                 return true;
             }).ToList();
+        }
+    
+        void Item(ContextMenu menu, string header, string glyph, Action act, string gesture = null)
+        {
+            var item = new MenuItem { Header = header, InputGestureText = gesture ?? "", Icon = new TextBlock { Text = glyph, FontFamily = Icons } };
+            item.Click += (s, e) => act();
+            menu.Items.Add(item);
+        }
+
+        /// <summary>Puts the cursor in the new-comment box.</summary>
+        void NewComment()
+        {
+            Dispatcher.BeginInvoke(new Action(() => { _newComment.Focus(); Keyboard.Focus(_newComment); }),
+                System.Windows.Threading.DispatcherPriority.Input);
+        }
+
+        void SetClipboard(IEnumerable<string> names)
+        {
+            var list = names.ToList();
+            if (list.Count == 0) return;
+            Status(ClipboardHelper.TrySetText(string.Join("\r\n", list))
+                ? "Copied " + (list.Count == 1 ? "the name" : list.Count + " names") + "."
+                : "Couldn't copy: another program is holding the clipboard.", false);
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Autodesk.Navisworks.Api;
 using WpfApp = System.Windows.Application;
+using GroupItem = Autodesk.Navisworks.Api.GroupItem;
 using WinForms = System.Windows.Forms;
 
 namespace FENTAREN.Navisworks.ElementIdGrabber
@@ -211,7 +212,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
         // --- save, rename, move -------------------------------------------
 
-        bool IsRenaming() => AllItems().Any(t => EditBox(t) != null);
+        bool IsRenaming() => AllItems().Any(t => EditBox(t)?.Visibility == Visibility.Visible);
 
         static TextBox EditBox(TreeViewItem t) =>
             t.Header is StackPanel sp ? sp.Children.OfType<TextBox>().FirstOrDefault() : null;

@@ -566,15 +566,15 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             bool inAnim = AnimationFor(on) != null;
             menu.Items.Add(Mi("Add Cut",           "\uE769", AddCut, inAnim));               // an edit point in the selected animation
             menu.Items.Add(new Separator());
-            menu.Items.Add(Mi("Sort",              "\uE8CB", () => SortSiblings(), true));   // the sorting glyph
+            menu.Items.Add(Mi("Sort",              "\uE8CB", () => SortViews(on), true));   // the sorting glyph
             menu.Items.Add(new Separator());
             menu.Items.Add(Mi("Import Viewpoints...", "\uE8B5", ImportViewpoints, true));
-            menu.Items.Add(Mi("Export Viewpoints...", "\uE898", () => ExportViewpoints(null), true));
+            menu.Items.Add(Mi("Export Viewpoints...", "\uE898", () => RunNativeExport(ExportViewpointsId, "Export Viewpoints"), true));
             // The count is the multi-selection if there is one, else 1 when the menu was opened on
             // an item.
             int right = _multi.Count > 0 ? Picked().Count : (on != null ? 1 : 0);
             if (right > 0) menu.Items.Add(Mi("Export Selected Viewpoints (" + right + ")...", "\uE898", ExportSelectedViewpoints, true));
-            menu.Items.Add(Mi("Export Viewpoints Report...", "\uE9F9", () => ExportViewpoints("report"), true));
+            menu.Items.Add(Mi("Export Viewpoints Report...", "\uE9F9", () => RunNativeExport(ViewpointsReportId, "Export Viewpoints Report"), true));
         }
 
         // The animation the item is, or the one it sits in; null otherwise.
@@ -585,5 +585,12 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             return item?.Parent as SavedViewpointAnimation;   // null when it sits at the root
         }
 
+    
+        MenuItem Mi(string text, string glyph, Action act, bool enabled)
+        {
+            var item = new MenuItem { Header = text, IsEnabled = enabled, Icon = new TextBlock { Text = glyph, FontFamily = Icons } };
+            item.Click += (s, e) => act();
+            return item;
+        }
     }
 }

@@ -419,7 +419,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             new MarkupTool { Label = "Erase", Tool = Tool.RedlineErase, Glyph = "\uE75C" }
         };
 
-        private static readonly (string, DColor)[] Swatches =
+        private static readonly (string Name, DColor Color)[] Swatches =
         {
             ("Red", DColor.Red), ("Yellow", DColor.Yellow),
             ("Green", DColor.Lime), ("Blue", DColor.Blue),

@@ -98,8 +98,8 @@ namespace Autodesk.Navisworks.Api.ApplicationParts
                 if (attribute == null || type.IsAbstract || !typeof(Plugin).IsAssignableFrom(type)) return null;
                 string id = attribute.Name + "." + attribute.DeveloperId;
                 if (!_records.TryGetValue(id, out PluginRecord record))
-                    _records[id] = record = typeof(ToolPlugin).IsAssignableFrom(type)
-                        ? new ToolPluginRecord(type, attribute)
+                    _records[id] = record = typeof(ToolPlugin).IsAssignableFrom(type) ? new ToolPluginRecord(type, attribute)
+                        : typeof(AddInPlugin).IsAssignableFrom(type) ? new AddInPluginRecord(type, attribute)
                         : new PluginRecord(type, attribute);
                 return record;
             }

@@ -1,5 +1,6 @@
 // Stands in for Navisworks: comments on saved items and their authors.
 using System;
+using System.Collections.ObjectModel;
 
 namespace Autodesk.Navisworks.Api
 {
@@ -34,5 +35,9 @@ namespace Autodesk.Navisworks.Api
         public CommentStatus Status { get; set; }
         public Assignee Author { get; set; }
         public DateTime CreationDate { get; }
+    }
+
+    public class CommentCollection : Collection<Comment>
+    {
     }
 }

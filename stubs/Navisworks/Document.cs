@@ -9,7 +9,11 @@ namespace Autodesk.Navisworks.Api
 {
     public class Document
     {
-        public Document() { CurrentSelection = new DocumentCurrentSelection(); }
+        public Document()
+        {
+            CurrentSelection = new DocumentCurrentSelection();
+            SavedViewpoints = new DocumentSavedViewpoints(this);
+        }
 
         /// <summary>True while no model is loaded.</summary>
         public bool IsClear => Models.Count == 0;
@@ -20,7 +24,7 @@ namespace Autodesk.Navisworks.Api
         public DocumentCurrentSelection CurrentSelection { get; }
         public DocumentCurrentViewpoint CurrentViewpoint { get; } = new DocumentCurrentViewpoint();
         public DocumentTool Tool { get; } = new DocumentTool();
-        public DocumentSavedViewpoints SavedViewpoints { get; } = new DocumentSavedViewpoints();
+        public DocumentSavedViewpoints SavedViewpoints { get; }
         public DocumentSelectionSets SelectionSets { get; } = new DocumentSelectionSets();
         public Units Units { get; set; } = Units.Feet;
         public View ActiveView { get; set; } = new View();

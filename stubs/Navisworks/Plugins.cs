@@ -99,6 +99,30 @@ namespace Autodesk.Navisworks.Api.Plugins
         public Plugin LoadPlugin() => LoadedPlugin ??= (Plugin)Activator.CreateInstance(_type);
     }
 
+    /// <summary>Whether a command can run now.</summary>
+    public class CommandState
+    {
+        public CommandState(bool isEnabled) { IsEnabled = isEnabled; }
+
+        public bool IsEnabled { get; }
+    }
+
+    /// <summary>A command plugin that runs when asked, with arguments.</summary>
+    public abstract class AddInPlugin : Plugin
+    {
+        public abstract int Execute(params string[] parameters);
+        public virtual CommandState CanExecute() => null;
+    }
+
+    public class AddInPluginRecord : PluginRecord
+    {
+        internal AddInPluginRecord(Type type, PluginAttribute attribute) : base(type, attribute) { }
+
+        public CommandState CanExecute() => ((AddInPlugin)LoadPlugin()).CanExecute();
+
+        public int Execute(params string[] parameters) => ((AddInPlugin)LoadPlugin()).Execute(parameters);
+    }
+
     public class ToolPluginRecord : PluginRecord
     {
         internal ToolPluginRecord(Type type, PluginAttribute attribute) : base(type, attribute) { }

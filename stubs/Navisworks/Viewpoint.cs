@@ -85,6 +85,11 @@ namespace Autodesk.Navisworks.Api
         private ClipPlaneSet _clipPlanes = new ClipPlaneSet();
 
         public Point3D Position { get; set; } = new Point3D(0, 0, 0);
+        public ViewpointProjection Projection { get; set; }
+        public bool HasFocalDistance => FocalDistance > 0;
+        public double FocalDistance { get; set; }
+        public double HorizontalExtentAtFocalDistance { get; set; }
+        public double VerticalExtentAtFocalDistance { get; set; }
 
         /// <summary>Read as a read-only copy; written back whole.</summary>
         public ClipPlaneSet ClipPlanes
