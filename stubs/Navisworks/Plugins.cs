@@ -99,6 +99,46 @@ namespace Autodesk.Navisworks.Api.Plugins
         public Plugin LoadPlugin() => LoadedPlugin ??= (Plugin)Activator.CreateInstance(_type);
     }
 
+    /// <summary>Runs the commands of a ribbon tab: the host calls it with a command's id.</summary>
+    public abstract class CommandHandlerPlugin : Plugin
+    {
+        public abstract int ExecuteCommand(string name, params string[] parameters);
+        public virtual CommandState CanExecuteCommand(string name) => new CommandState(true);
+        public virtual bool TryShowCommandHelp(string name) => false;
+    }
+
+    /// <summary>The ribbon layout file, looked for in a language folder beside the plugin's dll.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class RibbonLayoutAttribute : Attribute
+    {
+        public RibbonLayoutAttribute(string resourceName) { ResourceName = resourceName; }
+
+        public string ResourceName { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RibbonTabAttribute : Attribute
+    {
+        public RibbonTabAttribute(string id) { Id = id; }
+
+        public string Id { get; }
+        public string DisplayName { get; set; }
+    }
+
+    /// <summary>One command of a command handler, with its id in the ribbon layout.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class CommandAttribute : Attribute
+    {
+        public CommandAttribute(string id) { Id = id; }
+
+        public string Id { get; }
+        public string DisplayName { get; set; }
+        public string Shortcut { get; set; }
+        public string ShortcutWindowTypes { get; set; }
+        public string ToolTip { get; set; }
+        public string ExtendedToolTip { get; set; }
+    }
+
     /// <summary>Whether a command can run now.</summary>
     public class CommandState
     {
