@@ -707,7 +707,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             _reshapePreview = picked.Select(m => ClosedOutline(m, toPx)).ToList();
             MarkupOverlay.Redraw();
         }
-    
+
         // ---------- The cloud shape boxes ----------
 
         System.Windows.Controls.Grid _cloudGrid;

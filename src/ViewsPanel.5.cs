@@ -588,7 +588,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 return true;
             }).ToList();
         }
-    
+
         void Item(ContextMenu menu, string header, string glyph, Action act, string gesture = null)
         {
             var item = new MenuItem { Header = header, InputGestureText = gesture ?? "", Icon = new TextBlock { Text = glyph, FontFamily = Icons } };

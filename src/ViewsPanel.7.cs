@@ -366,7 +366,6 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
         // --- shared helpers -------------------------------------------------
 
-
         // Walk up from a clicked element to the tree item it belongs to.
         static TreeViewItem ItemAt(DependencyObject d)
         {
@@ -476,7 +475,6 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             return box;
         }
 
-
         // =================================================================
         //  Settings
         // =================================================================
@@ -585,7 +583,6 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             return item?.Parent as SavedViewpointAnimation;   // null when it sits at the root
         }
 
-    
         MenuItem Mi(string text, string glyph, Action act, bool enabled)
         {
             var item = new MenuItem { Header = text, IsEnabled = enabled, Icon = new TextBlock { Text = glyph, FontFamily = Icons } };
