@@ -32,11 +32,10 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             {
                 try
                 {
-                    // The new content is built first, then the old panel is disposed, which
-                    // releases its static hooks on the markup plugins.
-                    var old = host.Child as ViewsPanel;
+                    // The old panel is disposed first: that ends a move, saves its settings and
+                    // releases its static hooks on the markup plugins before the new one takes them.
+                    (host.Child as ViewsPanel)?.Dispose();
                     var replacement = Build();
-                    old?.Dispose();
                     host.Child = replacement;
                     form.Tag = replacement;
                     host.BackColor = form.BackColor = Theme.BgForWinForms;
