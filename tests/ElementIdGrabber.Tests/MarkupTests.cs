@@ -9,7 +9,7 @@ namespace ElementIdGrabber.Tests
     public class MarkupTests
     {
         private const string ViewMarkups = @"{""Type"":""RedlineCollection"",""Version"":1,""Values"":[
-            {""Type"":""RedlineLine"",""Color"":[1,0,0],""Thickness"":2,""Start"":[0,0],""End"":[10,0]},
+            {""Type"":""RedlineLine"",""Color"":[1,0,0],""Thickness"":2,""Start"":[0,0],""End"":[10,0],""Group"":""Active""},
             {""Type"":""RedlineEllipse"",""Color"":{""r"":0,""g"":128,""b"":255},""Thickness"":3,""MinPoint"":[1,1],""MaxPoint"":[5,3]},
             {""Type"":""RedlineText"",""Color"":""#00FF00"",""Text"":""Check"",""Position"":[4,4]}]}";
 
@@ -26,6 +26,8 @@ namespace ElementIdGrabber.Tests
             Assert.Equal((0, 128, 255), (r, g, b));
             Assert.Equal(3, RedlineJson.GetThickness(json.Items[1]));
             Assert.Equal("Check", RedlineJson.GetText(json.Items[2]));
+            Assert.Equal("Active", json.Items[0].Group);
+            Assert.Null(json.Items[1].Group);
 
             RedlineJson.SetColor(json.Items[0], 0, 0, 255);
             RedlineJson.SetThickness(json.Items[0], 5);
@@ -41,6 +43,7 @@ namespace ElementIdGrabber.Tests
             Assert.Equal(5, RedlineJson.GetThickness(back.Items[0]));
             Assert.Equal(new[] { (2.0, -1.0), (12.0, -1.0) }, RedlineJson.PointsOf(back.Items[0]));
             Assert.Equal("Done", RedlineJson.GetText(back.Items[1]));
+            Assert.Equal("Active", back.Items[0].Group);
         }
 
         [Fact]
