@@ -591,8 +591,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
         void Item(ContextMenu menu, string header, string glyph, Action act, string gesture = null)
         {
-            var item = new MenuItem { Header = header, InputGestureText = gesture ?? "", Icon = new TextBlock { Text = glyph, FontFamily = Icons } };
-            item.Click += (s, e) => act();
+            var item = Mi(header, glyph, act, true);
+            item.InputGestureText = gesture ?? "";
             menu.Items.Add(item);
         }
 
