@@ -109,7 +109,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
             // Optional feet part (" ' " mark), then the dash, then inches with
             // an optional fraction. Anything else is not read.
-            var m = Regex.Match(s, @"^(?:(\d+(?:\.\d+)?)\s*')?\s*-?\s*(?:(\d+(?:\.\d+)?)?\s*(?:(\d+)\s*/\s*(\d+))?\s*""?)?$");
+            var m = Regex.Match(s, @"^(?:(\d+(?:\.\d+)?)\s*')?\s*-?\s*(?:(\d+(?:\.\d+)?(?![\d/]))?\s*(?:(\d+)\s*/\s*(\d+))?\s*""?)?$");
             if (!m.Success)
             {
                 return false;

@@ -15,6 +15,8 @@ namespace ElementIdGrabber.Tests
             Assert.Equal("10'-4 1/2\"", FeetInches.Format(feet));
             Assert.True(FeetInches.TryParse("6\"", out feet));
             Assert.Equal(0.5, feet, 9);
+            Assert.True(FeetInches.TryParse("15/16\"", out feet));
+            Assert.Equal(0.078125, feet, 9);
             Assert.True(FeetInches.TryParse("10.5", out feet));
             Assert.Equal(10.5, feet, 9);
             Assert.True(FeetInches.TryParse("-300 mm", out feet));
