@@ -26,17 +26,17 @@ internal static class Program
     /// </summary>
     private sealed class PaneWindows : IApplicationGui
     {
-        private readonly HashSet<string> _visible = new HashSet<string>();
+        private readonly ApplicationGui _flags = new ApplicationGui();
         private readonly Dictionary<string, Form> _forms = new Dictionary<string, Form>();
 
         public IWin32Window MainWindow => null;
         public bool AnyShown => _forms.Values.Any(f => f.Visible);
 
-        public bool GetDockPanePluginVisibility(string id) => _visible.Contains(id);
+        public bool GetDockPanePluginVisibility(string id) => _flags.GetDockPanePluginVisibility(id);
 
         public void SetDockPanePluginVisibility(string id, bool visible)
         {
-            if (visible) _visible.Add(id); else _visible.Remove(id);
+            _flags.SetDockPanePluginVisibility(id, visible);
             if (!_forms.TryGetValue(id, out Form form))
             {
                 PluginRecord record = Application.Plugins.FindPlugin(id);
