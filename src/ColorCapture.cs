@@ -323,8 +323,9 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             }
             string result = display ?? Resolve(node.Parent, prop, cache, depth + 1);
             // Null results are cached too, so a part with no value anywhere up the chain does not
-            // walk its ancestors again.
-            cache[node] = result;
+            // walk its ancestors again. A null cut short by MaxDepth is not, since a part nearer
+            // that ancestor may still reach a value above the cut.
+            if (result != null || node.Parent == null || (cache.TryGetValue(node.Parent, out string up) && up == null)) cache[node] = result;
             return result;
         }
 

@@ -181,8 +181,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             {
                 var (ax, ay) = toScreen(h.MinX, h.MinY);
                 var (bx, by) = toScreen(h.MaxX, h.MaxY);
-                // Taken as min and max after mapping, so the test holds whether or not toScreen
-                // flips an axis.
+                // The span is taken as min and max after mapping, so the test holds whether or not
+                // toScreen flips an axis; each edge is measured where its own side maps to.
                 double l = Math.Min(ax, bx), r = Math.Max(ax, bx);
                 double b = Math.Min(ay, by), t = Math.Max(ay, by);
                 // An edge also counts for a further tol past each of its ends.
@@ -192,10 +192,10 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 double d;
                 switch (h.Box)
                 {
-                    case 1: d = inX ? Math.Abs(y - b) : double.MaxValue; break;
-                    case 5: d = inX ? Math.Abs(y - t) : double.MaxValue; break;
-                    case 3: d = inY ? Math.Abs(x - r) : double.MaxValue; break;
-                    default: d = inY ? Math.Abs(x - l) : double.MaxValue; break;
+                    case 1: d = inX ? Math.Abs(y - ay) : double.MaxValue; break;
+                    case 5: d = inX ? Math.Abs(y - by) : double.MaxValue; break;
+                    case 3: d = inY ? Math.Abs(x - bx) : double.MaxValue; break;
+                    default: d = inY ? Math.Abs(x - ax) : double.MaxValue; break;
                 }
 
                 // best still equals tol here, so an edge exactly tol away counts. On a tie, the

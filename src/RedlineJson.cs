@@ -418,9 +418,9 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             };
 
             var root = _root as Dictionary<string, object>;
-            // When the root is missing or is not an object, a new empty collection becomes the
-            // root.
-            if (root == null) _root = root = new Dictionary<string, object> { { "Type", "RedlineCollection" }, { "Version", 1 }, { "Values", new object[0] } };
+            // When the root is missing or is not an object, a new collection becomes the root,
+            // holding the markups of a top-level array.
+            if (root == null) _root = root = new Dictionary<string, object> { { "Type", "RedlineCollection" }, { "Version", 1 }, { "Values", _root as object[] ?? new object[0] } };
             string key = Key(root, "Values") ?? "Values";
             root.TryGetValue(key, out var cur);
             // Arrays are fixed-size, so Values is rebuilt with the node appended.
@@ -637,7 +637,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         {
             if (!(_root is Dictionary<string, object> root))
                 _root = root = new Dictionary<string, object>
-                    { { "Type", "RedlineCollection" }, { "Version", 1 }, { "Values", new object[0] } };
+                    { { "Type", "RedlineCollection" }, { "Version", 1 }, { "Values", _root as object[] ?? new object[0] } };
             string key = Key(root, "Values") ?? "Values";
 
             List<object> list;

@@ -49,14 +49,18 @@ namespace FENTAREN.Navisworks.ElementIdGrabber {
 				// A CommandParameter of null falls back to the button itself, and the same
 				// parameter goes to both CanExecute and Execute.
 				object parameter = Get(item, "CommandParameter") ?? item;
-				// When CanExecute says no, the button is not tried as a second candidate, because
-				// the tool is off rather than missing.
-				if (canRun != null && !(bool)canRun.Invoke(candidate, new[] { parameter })) {
-					return "Navisworks has that tool turned off right now.";
-				}
+				try {
+					// When CanExecute says no, the button is not tried as a second candidate, because
+					// the tool is off rather than missing.
+					if (canRun != null && !(bool)canRun.Invoke(candidate, new[] { parameter })) {
+						return "Navisworks has that tool turned off right now.";
+					}
 
-				execute.Invoke(candidate, new[] { parameter });
-				return null;
+					execute.Invoke(candidate, new[] { parameter });
+					return null;
+				} catch (Exception error) {
+					return "Couldn't run Navisworks' " + id + " command: " + (error.InnerException ?? error).Message;
+				}
 			}
 
 			// Reached only when neither the handler nor the button has Execute(object).

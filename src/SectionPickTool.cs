@@ -20,6 +20,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
         public override bool MouseDown(View view, KeyModifiers modifiers, ushort button, int x, int y, double timeOffset)
         {
+            // Only the left button (1) picks; a right-click goes on to ContextMenu, which cancels.
+            if (button != 1) return false;
             PickItemResult hit = null;
             // A picking exception counts as a miss and goes through the same early return.
             try { hit = SnapToEdges

@@ -140,7 +140,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         /// For callers that change CanExpand, which does not notify by itself.
         /// </summary>
         public void RefreshExpander() => Notify(nameof(Expander));
-        void NotifyLook() { Notify(nameof(NameBrush)); Notify(nameof(Weight)); Notify(nameof(Style)); }
+        void NotifyLook() { Notify(nameof(NameBrush)); Notify(nameof(Weight)); Notify(nameof(Style)); Notify(nameof(Tip)); }
 
         public event PropertyChangedEventHandler PropertyChanged;
         private void Notify(string p) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));

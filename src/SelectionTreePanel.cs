@@ -1491,9 +1491,10 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // A query that failed to parse shows its error and an empty tree instead of searching.
             if (_query.Error != null) { _roots = new List<TreeNode>(); Flatten(); Status(_query.Error, false); UpdateMatchBar(); return; }
 
+            string failed = null;
             using (new WaitCursor())
             {
-                try { _matches = FindMatches(); } catch (Exception e) { _matches = new List<ModelItem>(); Status("Search failed: " + e.Message, false); }
+                try { _matches = FindMatches(); } catch (Exception e) { _matches = new List<ModelItem>(); failed = "Search failed: " + e.Message; }
 
                 // Matches plus their ancestors rebuilt as a path-only tree, so the matching chain is open.
                 Dictionary<ModelItem, TreeNode> map = new Dictionary<ModelItem, TreeNode>();
@@ -1537,7 +1538,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
             // The count stays the real total even when only the first 5,000 are listed.
             string more = _matches.Count > MaxShownMatches ? " (showing the first " + MaxShownMatches.ToString("N0", CultureInfo.InvariantCulture) + "; Select all takes every one)" : "";
-            Status(_matches.Count == 0 ? "Nothing matches " + _query.Describe() + "." : Count(_matches.Count, "match") + " for " + _query.Describe() + more + ". F3 steps through them.", false);
+            Status(failed ?? (_matches.Count == 0 ? "Nothing matches " + _query.Describe() + "." : Count(_matches.Count, "match") + " for " + _query.Describe() + more + ". F3 steps through them."), false);
             UpdateMatchBar();
         }
 

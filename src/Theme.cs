@@ -189,7 +189,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             if (s.Length == 3) s = string.Concat(s.Select(ch => new string(ch, 2)));   // #F80 → #FF8800
             // The int parse only checks that all six characters are hex digits; Hex does the
             // conversion.
-            if (s.Length != 6 || !int.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _))
+            if (s.Length != 6 || !int.TryParse(s, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out _))
                 return false;
             c = Hex(s);
             return true;

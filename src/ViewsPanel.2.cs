@@ -92,8 +92,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             _arcBox = new ComboBox { Width = 70, Height = 24, ToolTip =
                 "How much of an ellipse each bump's curve is, in degrees: 180 = a round half ellipse, 30 = a shallow sliver. " +
                 "The bump stays Major axis wide and Minor axis high either way. Native = Navisworks' own bumps." };
-            // Zero is replaced before the boxes are filled.
-            if (_arc == 0) _arc = 180;   // a half ellipse by default
+            // Zero is Native, Navisworks' own bumps.
+            _arcBox.Items.Add("Native");
             foreach (int value in new[] { 30, 45, 60, 90, 120, 150, 180 })
                 _arcBox.Items.Add(value);
             _arcBox.SelectedItem = _arc == 0 ? (object)"Native" : _arcBox.Items.Contains(_arc) ? (object)_arc : (object)180;

@@ -470,13 +470,13 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             var replaceIdx = new HashSet<int>((replace ?? Enumerable.Empty<RedlineItem>()).Select(m => m.Index));
             // Count the clouds first, so it can be told afterwards whether the new cloud was kept.
             var before = _markups.Items.Count(m => m.Kind == "Cloud");
-            // An arc of zero is treated as 180.
-            if (_arc == 0) _arc = 180;
             // This equals uy from ViewScale, so the arch sizes _major and _minor, kept in view
             // pixels, become viewpoint units. For example, at 0.002 units per pixel a 20-pixel
             // arch becomes 0.04.
             var scaleY = toUnits(new ValueTuple<double, double>(0, 1)).Item2 - toUnits(new ValueTuple<double, double>(0, 0)).Item2; // viewpoint units per view pixel, vertical
-            _markups.AddCustomCloud(px.Select(toUnits).ToList(), _arc, _major * scaleY, _minor * scaleY, false, r, g, b, t);
+            // An arc of zero is Native: Navisworks' own cloud through the points.
+            if (_arc == 0) _markups.AddCloud(px.Select(toUnits).ToList(), r, g, b, t);
+            else _markups.AddCustomCloud(px.Select(toUnits).ToList(), _arc, _major * scaleY, _minor * scaleY, false, r, g, b, t);
             // Clear the selection before the write, so it doesn't point at markups that change.
             _markupList.SelectedItems.Clear();
             WriteMarkups(done, true);

@@ -316,11 +316,12 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             {
                 _markups = RedlineJson.Parse(File.ReadAllText(file));
                 _markupList.SelectedItems.Clear();
-                WriteMarkups(restoring
+                if (!WriteMarkups(restoring
                     ? "Restored the saved markups (including the line string)."
-                    : "Undone. Press Undo again to go further back.", record: false);
+                    : "Undone. Press Undo again to go further back.", record: false)) return;
                 // Deleting the applied file makes the next Undo reach the state before it. record:
-                // false above keeps the undo itself from adding an entry.
+                // false above keeps the undo itself from adding an entry. A write that didn't go
+                // through returns above and keeps the file for another try.
                 File.Delete(file);   // that state is the current one now
             }
             catch (Exception ex)
@@ -341,7 +342,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             doc.ActiveView.RequestDelayedRedraw(ReloadRedraw);
         }
 
-        private void WriteMarkups(string done, bool record = true)
+        // True when the markups were written to the view.
+        private bool WriteMarkups(string done, bool record = true)
         {
             // Flush pending nudges here too, so any write while a nudge timer is running
             // comes after the nudge instead of racing it.
@@ -353,10 +355,11 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             }
 
             Document doc = NwApp.ActiveDocument;
+            bool written = false;
             try
             {
                 SavedViewpoint sv = doc.SavedViewpoints.CurrentSavedViewpoint as SavedViewpoint;
-                if (sv == null) { Status("Go to the saved view first."); return; }
+                if (sv == null) { Status("Go to the saved view first."); return false; }
 
                 // Replacing the markup drops clouds and tags drawn with Navisworks' own tools, so ask once
                 // per session before overwriting like that.
@@ -372,7 +375,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                     {
                         Status("Nothing changed.");
                         LoadMarkups();      // put the text box back to the markup it still is
-                        return;
+                        return false;
                     }
                     _confirmed2027 = true;
                 }
@@ -420,7 +423,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
                     // The list is refilled from what the view still holds.
                     LoadMarkups();
-                    return;
+                    return false;
                 }
 
                 // Make sure going to the view keeps what was drawn.
@@ -448,6 +451,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 ReloadSavedView(id);
 
                 Status(done);
+                written = true;
             }
             catch (Exception ex)
             {
@@ -456,6 +460,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // This runs after success and after a caught failure, so the list shows what the view
             // holds either way.
             LoadMarkups();
+            return written;
         }
 
         private void ConvertSelectedToCloud()

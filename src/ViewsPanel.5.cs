@@ -299,7 +299,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             if (!isGroup)
             {
                 Item(menu, "Go to view", "\uE8AD", () => { SelectNode(g); GoToView(g); });
-                Item(menu, "Update from current view", "\uE72C", UpdateSelected);
+                Item(menu, "Update from current view", "\uE72C", () => { SelectNode(g); UpdateSelected(); });
             }
             Item(menu, "Rename", "\uE8AC", () => { SelectNode(g); BeginRename(node); }, "F2");
             Item(menu, "Duplicate", "\uE8C8", () => Duplicate(g));

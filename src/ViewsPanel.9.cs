@@ -1388,8 +1388,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber {
                 _markupList.SelectedItems.Clear();
                 // record is false so Undo doesn't push the state it is leaving. Otherwise two
                 // Undos would flip back and forth between the same two states.
-                WriteMarkups(fromBackup ? "Restored the saved markups (including the line string)."
-                    : "Undone. Press Undo again to go further back.", record: false);
+                if (!WriteMarkups(fromBackup ? "Restored the saved markups (including the line string)."
+                    : "Undone. Press Undo again to go further back.", record: false)) return;
                 // The snapshot is removed only after a successful write. The next Undo then
                 // reaches the one before it, and a failed write leaves it in place for another
                 // try.
@@ -1411,11 +1411,13 @@ namespace FENTAREN.Navisworks.ElementIdGrabber {
         // Writes the markups to the view and saves them into the saved viewpoint. `record` saves
         // the current markups to history first; Undo passes false so it can go further back.
         // Clouds are left out of the redline string and added to the saved viewpoint natively.
-        void WriteMarkups(string done, bool record = true) {
+        // True when the markups were written to the view.
+        bool WriteMarkups(string done, bool record = true) {
             var doc = Application.ActiveDocument;
+            bool written = false;
             try {
                 if (!(doc.SavedViewpoints.CurrentSavedViewpoint is SavedViewpoint sv)) {
-                    Status("Go to the saved view first."); return;
+                    Status("Go to the saved view first."); return false;
                 }
                 // The history snapshot is taken before anything is written. It includes the custom
                 // clouds and the native clouds, so Undo gets back exactly what was on screen.
@@ -1443,7 +1445,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber {
                 // If the view rejects the string, nothing has been saved into the viewpoint yet.
                 // Reloading shows the markups as they really are.
                 if (!doc.ActiveView.TrySetRedlines(json)) {
-                    Status("Navisworks didn't accept the change. What was sent is in %APPDATA%\\FENTAREN\\redlines-written.json."); LoadMarkups(); return;
+                    Status("Navisworks didn't accept the change. What was sent is in %APPDATA%\\FENTAREN\\redlines-written.json."); LoadMarkups(); return false;
                 }
                 doc.SavedViewpoints.ReplaceFromCurrentView(sv);
                 Guid id = sv.Guid;
@@ -1461,10 +1463,12 @@ namespace FENTAREN.Navisworks.ElementIdGrabber {
                 }
                 ReloadSavedView(id);
                 Status(done);
+                written = true;
             } catch (Exception ex) { Status("Couldn't change the markups: " + ex.Message); }
             // Runs on success and on failure, so the list always matches what Navisworks now
             // holds.
             LoadMarkups();
+            return written;
         }
 
         // ----- comments -----------------------------------------------------

@@ -73,7 +73,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         private Action<int, int> _dragHandler, _releaseHandler;
         private DispatcherTimer _styleSync;
         private Tool _lastTool;
-        private int _arc = 0;
+        private int _arc = 180;   // a half ellipse by default; 0 = Native
 
         private const int MaxCloudBumps = 1500;
 

@@ -64,6 +64,12 @@ namespace ElementIdGrabber.Tests
             RedlineItem cloud = Assert.Single(reopened.Items);
             Assert.True(RedlineJson.IsCustomCloud(cloud));
             Assert.Equal("Cloud", cloud.Kind);
+
+            // A package whose top level is an array of markups keeps them when a cloud is added.
+            var bare = RedlineJson.Parse(@"[{""Type"":""RedlineLine"",""Color"":[1,0,0],""Start"":[0,0],""End"":[10,0]}]");
+            bare.AddCloud(new[] { (0.0, 0.0), (0.0, 5.0), (5.0, 5.0) }, 255, 0, 0, 3);
+            bare.AddCustomCloud(path, 160, 5, 2.5, false, 255, 0, 0, 3);
+            Assert.Equal(new[] { "Line", "Cloud", "Cloud" }, RedlineJson.Parse(bare.ToJson()).Items.Select(m => m.Kind));
         }
 
         [Fact]
@@ -81,6 +87,8 @@ namespace ElementIdGrabber.Tests
             Assert.Equal(new[] { (0.0, 0.0), (10.0, 5.0) }, RedlineJson.PointsOf(line));
 
             var cloudHandles = MarkupReshape.HandlesFor(new[] { cloud }, 1);
+            // With Y growing down on screen, a click just above the bottom edge picks the bottom middle grip.
+            Assert.Equal(1, MarkupReshape.Hit(cloudHandles, (x, y) => (x, 100 - y), 3, 99.5, 1).Box);
             ReshapeHandle corner = MarkupReshape.Hit(cloudHandles, (x, y) => (x, y), 10, 10, 2);
             Assert.Equal(4, corner.Box);
             MarkupReshape.Apply(corner, 20, 5, 1);

@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using System.Reflection.Emit;
 using Autodesk.Navisworks.Api;
 using FENTAREN.Navisworks.ElementIdGrabber;
 using Xunit;
@@ -87,12 +89,34 @@ namespace ElementIdGrabber.Tests
 
             point = null;
             Assert.True(tool.MouseDown(view, KeyModifiers.None, 1, 300, 10, 0));
+            Assert.False(tool.MouseDown(view, KeyModifiers.None, 3, 40, 10, 0));
             Assert.Null(point);
 
             Assert.False(tool.KeyDown(view, KeyModifiers.None, 'A', 0));
             Assert.True(tool.KeyDown(view, KeyModifiers.None, 0x1B, 0));
             Assert.True(tool.ContextMenu(view, 5, 5));
             Assert.Equal(2, canceled);
+        }
+
+        public sealed class Ribbon { public object FindItem(string id, bool exact) => new Button(); }
+
+        public sealed class Button { public void Execute(object parameter) => throw new InvalidOperationException("No document is open."); }
+
+        [Fact]
+        public void ARibbonCommandThatThrowsGivesItsReason()
+        {
+            // The ribbon's assembly and manager, as Navisworks loads them, handing out a button whose command throws.
+            TypeBuilder type = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("AdWindows"), AssemblyBuilderAccess.Run)
+                .DefineDynamicModule("AdWindows").DefineType("Autodesk.Windows.ComponentManager", TypeAttributes.Public);
+            FieldBuilder field = type.DefineField("ribbon", typeof(object), FieldAttributes.Public | FieldAttributes.Static);
+            MethodBuilder getter = type.DefineMethod("get_Ribbon", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.SpecialName, typeof(object), Type.EmptyTypes);
+            ILGenerator il = getter.GetILGenerator();
+            il.Emit(OpCodes.Ldsfld, field);
+            il.Emit(OpCodes.Ret);
+            type.DefineProperty("Ribbon", PropertyAttributes.None, typeof(object), null).SetGetMethod(getter);
+            type.CreateType().GetField("ribbon").SetValue(null, new Ribbon());
+
+            Assert.Equal("Couldn't run Navisworks' " + RibbonCommands.SectionMove + " command: No document is open.", RibbonCommands.Run(RibbonCommands.SectionMove));
         }
 
         [Fact]
