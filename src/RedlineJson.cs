@@ -416,21 +416,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 { "Color", new object[] { r / 255.0, g / 255.0, b / 255.0 } },
                 { "Points", points.Select(p => (object)new object[] { p.Item1, p.Item2 }).ToArray() },
             };
-
-            var root = _root as Dictionary<string, object>;
-            // When the root is missing or is not an object, a new collection becomes the root,
-            // holding the markups of a top-level array.
-            if (root == null) _root = root = new Dictionary<string, object> { { "Type", "RedlineCollection" }, { "Version", 1 }, { "Values", _root as object[] ?? new object[0] } };
-            string key = Key(root, "Values") ?? "Values";
-            root.TryGetValue(key, out var cur);
-            // Arrays are fixed-size, so Values is rebuilt with the node appended.
-            var list = cur is object[] prev ? prev.ToList() : new List<object>();
-            list.Add(node);
-            root[key] = list.ToArray();
-
-            var item = new RedlineItem { Node = node, Kind = "Cloud", Index = Items.Count + 1 };
-            Items.Add(item);
-            return item;
+            return AppendNode(node, "Cloud");
         }
 
         // ---- custom clouds -------------------------------------------------
@@ -635,6 +621,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         /// Append a node to the root's Values list and track it as an item.
         RedlineItem AppendNode(Dictionary<string, object> node, string kind)
         {
+            // When the root is missing or is not an object, a new collection becomes the root,
+            // holding the markups of a top-level array.
             if (!(_root is Dictionary<string, object> root))
                 _root = root = new Dictionary<string, object>
                     { { "Type", "RedlineCollection" }, { "Version", 1 }, { "Values", _root as object[] ?? new object[0] } };
