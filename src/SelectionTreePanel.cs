@@ -1723,15 +1723,14 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
             _roots = new List<TreeNode>();
             bool filtering = _query.Kind != QueryKind.Empty;
-            // In Properties mode the filter text is the property part of a condition, or the plain
-            // text otherwise.
-            string f = _query.Kind == QueryKind.Property ? _query.Property : _query.Text;
+            // In Properties mode NameMatches reads the filter: the property part of a condition,
+            // or the name query (text, * and ? wildcards, /regex/) otherwise.
             foreach (KeyValuePair<string, SortedSet<string>> cat in _propIndex)
             {
                 // A category whose name matches keeps all its properties. Otherwise only matching
                 // properties are kept, and the category is opened to show them.
-                bool catHit = !filtering || cat.Key.IndexOf(f, StringComparison.OrdinalIgnoreCase) >= 0;
-                List<string> props = cat.Value.Where(delegate(string p) { return catHit || p.IndexOf(f, StringComparison.OrdinalIgnoreCase) >= 0; }).ToList();
+                bool catHit = !filtering || NameMatches(cat.Key);
+                List<string> props = cat.Value.Where(delegate(string p) { return catHit || NameMatches(p); }).ToList();
                 if (props.Count == 0) continue;
                 TreeNode cn = new TreeNode { Kind = NodeKind.Category, Category = cat.Key, Name = cat.Key, Glyph = "\uE8FD", IconBrush = TreeLook.Category,
                                              CanExpand = true, Count = "(" + props.Count + ")", IsMatch = filtering && catHit };

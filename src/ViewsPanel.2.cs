@@ -255,8 +255,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 {
                     string name = member.Key;
                     int[] recorded = member.Value;
-                    // True when every picked markup either has no group or is already in this one.
-                    bool none = picked.All(m => NoGroup(m) || m.Group.Equals(name, StringComparison.OrdinalIgnoreCase));
+                    // True when every picked markup is already in this one; a markup with no group is in Default.
+                    bool none = picked.All(m => NoGroup(m) ? name == "Default" : m.Group.Equals(name, StringComparison.OrdinalIgnoreCase));
                     assign.Items.Add(MenuItemOf(name + (name == "Default" ? "  (black, thickness 1)" : ""), none, delegate
                     {
                         // A group that was saved on a markup can be put back

@@ -107,10 +107,13 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // to the timer instead.
             if (IsRenaming()) { _rebuildTimer.Start(); return; }
             // Expanded folders are remembered by guid before the items are cleared, so the new
-            // nodes can open the same way.
-            foreach (TreeViewItem n in AllItems())
-                if (n.Tag is Guid g) { if (n.IsExpanded) _expanded.Add(g); else _expanded.Remove(g); }
+            // nodes can open the same way. A tree built under a filter has every folder open, so
+            // its state isn't kept.
+            if (_treeFilter.Length == 0)
+                foreach (TreeViewItem n in AllItems())
+                    if (n.Tag is Guid g) { if (n.IsExpanded) _expanded.Add(g); else _expanded.Remove(g); }
             string filter = (_search?.Text ?? "").Trim();
+            _treeFilter = filter;
             Guid current = Guid.Empty;
             // Reading the current viewpoint can throw. It is then taken as none.
             try { current = doc.SavedViewpoints.CurrentSavedViewpoint?.Guid ?? Guid.Empty; } catch { }
@@ -305,7 +308,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             Item(menu, "Duplicate", "\uE8C8", () => Duplicate(g));
             menu.Items.Add(new System.Windows.Controls.Separator());
             Item(menu, "New view here", "\uE710", () => { SelectNode(g); NewView(true); });
-            Item(menu, "New folder here", "\uE8F4", NewFolder);
+            Item(menu, "New folder here", "\uE8F4", () => { SelectNode(g); NewFolder(); });
             if (!isGroup)
             {
                 Item(menu, "Add comment", "\uE90A", () => { SelectNode(g); NewComment(); });

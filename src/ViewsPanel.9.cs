@@ -43,6 +43,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber {
         Guid _selected = Guid.Empty;
         Guid _lastCurrent = Guid.Empty;
         readonly HashSet<Guid> _expanded = new HashSet<Guid>();
+        string _treeFilter = "";
         readonly DispatcherTimer _rebuildTimer;
         readonly DispatcherTimer _deleteTimer;
         bool _rebuilding;
@@ -282,6 +283,9 @@ namespace FENTAREN.Navisworks.ElementIdGrabber {
             };
             Grid.SetRow(_tree, 0);
             _tree.SelectedItemChanged += (s, e) => OnTreeSelection();
+            _tree.AddHandler(TreeViewItem.CollapsedEvent, new RoutedEventHandler((s, e) => {
+                if (e.OriginalSource is TreeViewItem t && t.Tag is Guid g) _expanded.Remove(g);
+            }));
             _tree.KeyDown += OnTreeKey;
             _tree.PreviewMouseLeftButtonDown += (s, e) => {
                 _dragStart = e.GetPosition(_tree);
@@ -1541,10 +1545,13 @@ namespace FENTAREN.Navisworks.ElementIdGrabber {
             // off and the timer retried until the rename ends.
             if (IsRenaming()) { _rebuildTimer.Start(); return; }
             // Expansion state is read from the old nodes before they are thrown away. The new
-            // nodes get it back from _expanded.
-            foreach (var item in AllItems())
-                if (item.IsExpanded && item.Tag is Guid g) _expanded.Add(g);
+            // nodes get it back from _expanded. A tree built under a filter has every folder
+            // open, so its state isn't kept; a collapse leaves _expanded as it happens.
+            if (_treeFilter.Length == 0)
+                foreach (var item in AllItems())
+                    if (item.IsExpanded && item.Tag is Guid g) _expanded.Add(g);
             string filter = (_search?.Text ?? "").Trim();
+            _treeFilter = filter;
             Guid current = Guid.Empty;
             try { current = doc.SavedViewpoints.CurrentSavedViewpoint?.Guid ?? Guid.Empty; } catch { }
             // When the current saved view changes, the selection follows it. If it stays the same,

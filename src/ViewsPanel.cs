@@ -44,6 +44,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         private Guid _selected = Guid.Empty;
         private Guid _lastCurrent = Guid.Empty;
         private readonly HashSet<Guid> _expanded = new HashSet<Guid>();
+        private string _treeFilter = "";
 
         // Markup panel.
         private readonly HashSet<Guid> _multi = new HashSet<Guid>();
