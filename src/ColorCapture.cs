@@ -561,7 +561,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // minPresence 30. Below about 3000 parts the floors of 3 and 1 take over.
             int minGain = Math.Max(3, (int)(n * 0.001));
             double costPerRule = Math.Max(1.0, n * 0.0005);
-            double minNet = Math.Max((double)minGain, n * 0.005);
+            double minNet = Math.Max(minGain, n * 0.005);
             int minPresence = Math.Max(minGain, (int)(n * 0.005));
 
             var presence = new Dictionary<string, int>(StringComparer.Ordinal);

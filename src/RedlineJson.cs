@@ -155,7 +155,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             if (holder is int || holder is long || holder is decimal)
             {
                 // Packed as 0xRRGGBB and stored as a long: r=255, g=128, b=0 gives 16744448.
-                item.Node[key] = (object)(((long)r << 16) | ((long)g << 8) | b);
+                item.Node[key] = ((long)r << 16) | ((long)g << 8) | b;
                 return;
             }
             // Unrecognised shape: replace with the object form the rest of the

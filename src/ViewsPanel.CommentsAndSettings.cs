@@ -120,7 +120,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         Comment SelectedComment(out int index)
         {
             // The index is -1 when nothing is selected or the selected row carries no int Tag.
-            index = (_comments.SelectedItem as FrameworkElement)?.Tag is int ? (int)((FrameworkElement)_comments.SelectedItem).Tag : -1;
+            index = (_comments.SelectedItem as FrameworkElement)?.Tag is int tag ? tag : -1;
             var sel = Resolve(_selected);
             if (sel == null || index < 0) return null;
             int i = 0;

@@ -96,17 +96,17 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             _arcBox.Items.Add("Native");
             foreach (int value in new[] { 30, 45, 60, 90, 120, 150, 180 })
                 _arcBox.Items.Add(value);
-            _arcBox.SelectedItem = _arc == 0 ? (object)"Native" : _arcBox.Items.Contains(_arc) ? (object)_arc : (object)180;
+            _arcBox.SelectedItem = _arc == 0 ? (object)"Native" : _arcBox.Items.Contains(_arc) ? _arc : 180;
             CloudControl("Arc", _arcBox);
             _majorBox = new ComboBox { Width = 70, Height = 24, ToolTip = "Bump width along the cloud, in screen pixels (Native: the bump spacing)" };
             foreach (int value in new[] { 10, 15, 20, 30, 40, 60, 80 })
                 _majorBox.Items.Add(value);
-            _majorBox.SelectedItem = _majorBox.Items.Contains(_major) ? (object)_major : (object)20;
+            _majorBox.SelectedItem = _majorBox.Items.Contains(_major) ? _major : 20;
             CloudControl("Major axis", _majorBox);
             _minorBox = new ComboBox { Width = 70, Height = 24, ToolTip = "Bump height out from the cloud, in screen pixels (not used by Native)" };
             foreach (int value in new[] { 3, 5, 8, 10, 15, 20, 30 })
                 _minorBox.Items.Add(value);
-            _minorBox.SelectedItem = _minorBox.Items.Contains(_minor) ? (object)_minor : (object)8;
+            _minorBox.SelectedItem = _minorBox.Items.Contains(_minor) ? _minor : 8;
             _minorBox.IsEnabled = _arc != 0;
             CloudControl("Minor axis", _minorBox);
             _arcBox.SelectionChanged += (s, e) =>

@@ -14,10 +14,6 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 {
     internal sealed partial class ViewsPanel : UserControl, IDisposable
     {
-        // The tool value that tells the move tool is still active.
-        private const Tool ActiveMoveToolValue = (Tool)700;
-        // Redline extras of this type are line strings.
-        private const LcOpRedlineType LineStringRedline = (LcOpRedlineType)3;
         private const ViewRedrawRequests ReloadRedraw = (ViewRedrawRequests)3;
 
         private void QueueNudge(int px, int py)
@@ -173,7 +169,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 {
                     // Reactivating does not overwrite _moveRestore, so EndMove still returns to
                     // the tool that was active before Move started.
-                    if (NwApp.ActiveDocument.Tool.Value != ActiveMoveToolValue)
+                    if (NwApp.ActiveDocument.Tool.Value != Tool.CustomToolPlugin)
                         MarkupMoveTool.Activate(NwApp.ActiveDocument);
                 }
                 catch { }
@@ -227,7 +223,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // This reads what the view holds now, before the write, and adds the custom clouds
             // from their file and the clouds stored in the model, so undo brings all three back.
             var full = RedlineJson.Parse(NwApp.ActiveDocument.ActiveView.GetRedlines());
-            var cg = LoadCustomClouds(((SavedItem)sv).Guid);
+            var cg = LoadCustomClouds(sv.Guid);
             full.GatherCustomClouds(cg);
             foreach (var c in RedlineInterop.ReadClouds(sv))
                 full.AddCloud(c.Item1, c.Item2, c.Item3, c.Item4, c.Item5);
@@ -300,7 +296,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 return;
             }
 
-            string dir = Path.Combine(HistoryRoot, ((SavedItem)sv).Guid.ToString("N"));
+            string dir = Path.Combine(HistoryRoot, sv.Guid.ToString("N"));
             string file = Directory.Exists(dir)
                 ? Directory.GetFiles(dir, "*.json").OrderByDescending(p => p).FirstOrDefault() : null;
 
@@ -383,18 +379,15 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 // The snapshot is taken only after the user has agreed and before the view
                 // changes, so a declined edit records nothing and Undo returns to the state before
                 // this write.
-                if (record) SaveHistory(((SavedItem)sv).Guid, FullJson(sv));
+                if (record) SaveHistory(sv.Guid, FullJson(sv));
 
                 // Clouds are written as their component lines.
                 var lines = _markups.WithCloudsAsLines();
 
-                // withoutClouds refers to the same collection as lines, not a copy, so removing
-                // the Cloud items here also removes them from lines. The JSON sent to the view
-                // carries no Cloud entries, only their component lines.
-                var withoutClouds = lines;
-                withoutClouds.Remove(withoutClouds.Items.Where(m => m.Kind == "Cloud").ToList());
+                // The JSON sent to the view carries no Cloud entries, only their component lines.
+                lines.Remove(lines.Items.Where(m => m.Kind == "Cloud").ToList());
                 string json = lines.ToJson();
-                SaveCustomClouds(((SavedItem)sv).Guid, _markups.CustomCloudsJson());
+                SaveCustomClouds(sv.Guid, _markups.CustomCloudsJson());
 
                 // Clouds that aren't custom-drawn are also written as clouds in the model's own format.
                 var cloudsInModel = _markups.Items.Where(m => m.Kind == "Cloud" && !RedlineJson.IsCustomCloud(m))
@@ -405,7 +398,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                     .ToList();
                 // Line strings the view already holds are kept, to be offered again after the replace.
                 var keepExtras = RedlineInterop.Extras(sv).Where(x => x.GetRedlineType()
-                    == LineStringRedline).ToList();
+                    == LcOpRedlineType.LineString).ToList();
 
                 // What was sent, for checking when Navisworks doesn't accept it. Overwritten each time.
                 try
@@ -428,7 +421,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
                 // Make sure going to the view keeps what was drawn.
                 doc.SavedViewpoints.ReplaceFromCurrentView(sv);
-                Guid id = ((SavedItem)sv).Guid;
+                Guid id = sv.Guid;
 
                 // The view is looked up again by guid after ReplaceFromCurrentView. cloudsInModel
                 // and keepExtras were gathered before the replace, so they are still at hand if
@@ -442,7 +435,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                     if (RedlineInterop.CloudCount(re) == 0) extras.AddRange(cloudsInModel);
                     // Line strings have to be offered again if the replace dropped them.
                     if (!RedlineInterop.Extras(re).Any(x => x.GetRedlineType()
-                            == LineStringRedline))
+                            == LcOpRedlineType.LineString))
                         extras.AddRange(keepExtras);
                     if (extras.Count > 0) RedlineInterop.Append(doc, re, extras);
                 }
@@ -479,7 +472,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // Mixed shapes get one cloud hugging all of their outlines.
             if (!linesOnly && !(picked.Count == 1 && picked[0].Kind == "Ellipse"))
             {
-                AddCloudPx(CloudShapes.Hug(picked.SelectMany(m => ScreenOutline(m, toPx)), _arch, _arch),
+                AddCloudPx(CloudShapes.Hug(picked.SelectMany(m => ScreenOutline(m, toPx)), _major, _major),
                     "Cloud added around " + picked.Count + " markup" + (picked.Count == 1 ? "" : "s") + ".",
                     null, null);
                 return;
@@ -489,7 +482,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             if (!linesOnly && picked.Count == 1 && picked[0].Kind == "Ellipse")
             {
                 var box = RedlineJson.PointsOf(picked[0]).Select(p => toPx(p.Item1, p.Item2)).ToList();
-                if (box.Count >= 2) AddCloudPx(CloudShapes.Ellipse(box[0].Item1, box[0].Item2, box[1].Item1, box[1].Item2, _arch),
+                if (box.Count >= 2) AddCloudPx(CloudShapes.Ellipse(box[0].Item1, box[0].Item2, box[1].Item1, box[1].Item2, _major),
                     "Ellipse converted to a cloud.", picked, picked[0]);
                 return;
             }
@@ -502,7 +495,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // One line converts to a short cloud around it.
             if (strokes.Count == 1)
             {
-                AddCloudPx(CloudShapes.Around(new[] { strokes[0].a, strokes[0].b }, _arch),
+                AddCloudPx(CloudShapes.Around(new[] { strokes[0].a, strokes[0].b }, _major),
                     "Line converted to a cloud.", picked, picked[0]);
                 return;
             }
@@ -512,7 +505,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             var ordered = CloudShapes.Chain(
                 strokes.Select(s => (a: (s.a.Item1, s.a.Item2), b: (s.b.Item1, s.b.Item2))).ToList(), 2);
 
-            AddCloudPx(CloudShapes.Path(ordered, _arch),
+            AddCloudPx(CloudShapes.Path(ordered, _major),
                 strokes.Count + " lines converted to one cloud.", picked, picked[0]);
         }
 

@@ -13,9 +13,6 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 {
     internal sealed partial class ViewsPanel : UserControl, IDisposable
     {
-        /// <summary>Tool value of the add-in's own markup move tool.</summary>
-        private const int MarkupMoveToolValue = 700;
-
         private void ReleaseHandle(int x, int y)
         {
             // ReshapeTo runs only when a handle was being dragged. Its state is cleared whether or
@@ -33,7 +30,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 {
                     // Activate the move tool again if it is no longer active, so the move session
                     // carries on after the reshape.
-                    if ((int)Application.ActiveDocument.Tool.Value != MarkupMoveToolValue)
+                    if (Application.ActiveDocument.Tool.Value != Tool.CustomToolPlugin)
                         MarkupMoveTool.Activate(Application.ActiveDocument);
                 }
                 catch { }
@@ -209,8 +206,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         // Navisworks' redline tools.
         private static bool IsRedline(Tool t)
         {
-            var n = (int)t;
-            return n >= 200 && n <= 208 && n != 207;
+            return t >= Tool.RedlineFreehand && t <= Tool.RedlineTag && t != Tool.RedlineErase;
         }
 
         private void AfterToolChange()
@@ -221,7 +217,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             if (IsRedline(t) && !IsRedline(_lastTool))
                 SyncFromRibbon();
             // Leaving the move tool from outside ends the move session.
-            if (_moving && (int)t != MarkupMoveToolValue) EndMove(null);
+            if (_moving && t != Tool.CustomToolPlugin) EndMove(null);
             // Update the last tool after the comparison above, which needs the previous value.
             _lastTool = t;
             HighlightTool();
@@ -266,7 +262,6 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             // Used both when the viewpoint can't be read and when it is degenerate.
             return horizontal ? 1.6 : 0.85;
         }
-        private double _arch { get { return _major; } }
 
         // ---------------- Editing markups on screen (selection, handles) ----------------
 
@@ -392,9 +387,9 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 MarkupMoveTool.Moved = null;
                 MarkupMoveTool.Boxed = (x0, y0, x1, y1, w, h) => Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    AddCloudPx(CloudShapes.Box(x0, y0, x1, y1, _arch), "Cloud added. Drag another, or Esc when done.");
+                    AddCloudPx(CloudShapes.Box(x0, y0, x1, y1, _major), "Cloud added. Drag another, or Esc when done.");
                     // Same re-activation, so more boxes can be dragged after each cloud.
-                    try { if (_moving && (int)Application.ActiveDocument.Tool.Value != MarkupMoveToolValue) MarkupMoveTool.Activate(Application.ActiveDocument); } catch { }
+                    try { if (_moving && Application.ActiveDocument.Tool.Value != Tool.CustomToolPlugin) MarkupMoveTool.Activate(Application.ActiveDocument); } catch { }
                     if (_moving) Status("Cloud added. Drag another, or Esc / right-click when done.", true);
                 }));
                 MarkupMoveTool.Canceled = () => Dispatcher.BeginInvoke(new Action(() => EndMove("Done with Cloud box.")));
@@ -436,7 +431,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             if (sel.Count == 0 || !ViewScale(out toPx, out toUnits)) return;
             // The cloud hugs the screen outlines of all selected markups together.
             var ndc = sel.SelectMany(m => ScreenOutline(m, toPx)).ToList();
-            AddCloudPx(CloudShapes.Hug(ndc, _arch, _arch), "Cloud added around " + (sel.Count == 1 ? "it" : sel.Count + " markups") + ".");
+            AddCloudPx(CloudShapes.Hug(ndc, _major, _major), "Cloud added around " + (sel.Count == 1 ? "it" : sel.Count + " markups") + ".");
         }
 
         /// <summary>Adds a cloud through the given view-pixel points to the saved viewpoint, in the new-markup style or that of
