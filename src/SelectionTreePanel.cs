@@ -459,7 +459,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                     case TreeMode.Sets:
                     {
                         _roots = new List<TreeNode>();
-                        foreach (SavedItem si in ((GroupItem)_doc.SelectionSets.RootItem).Children)
+                        foreach (SavedItem si in _doc.SelectionSets.RootItem.Children)
                         {
                             TreeNode n = MakeSavedNode(si, null);
                             if (n != null) _roots.Add(n);
@@ -1449,7 +1449,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             menu.Items.Add(Item("Focus", "\uE1D3", delegate { FocusOnSelection(); }, inDoc, null));
             MenuItem app = new MenuItem { Header = "Appearance", Icon = new TextBlock { Text = "\uE790", FontFamily = Icons }, IsEnabled = inDoc };
             app.Items.Add(Item("Override color...", null, delegate { OverrideColor(); }, true, null));
-            foreach (int p in new[] { 0, 25, 50, 75, 90 }) { int pp = p; app.Items.Add(Item("Transparency " + pp + "%", null, delegate { OverrideTransparency(pp / 100.0); }, true, null)); }
+            foreach (int p in new[] { 0, 25, 50, 75, 90 }) app.Items.Add(Item("Transparency " + p + "%", null, delegate { OverrideTransparency(p / 100.0); }, true, null));
             app.Items.Add(Item("Reset appearance", null, delegate { ResetAppearance(); }, true, null));
             menu.Items.Add(app);
             menu.Items.Add(new Separator());

@@ -26,9 +26,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             var done = Btn("\xE8B0", "Done", false, "Back to the Select tool");
             done.Margin = new System.Windows.Thickness(0, 0, 3, 3);
             done.Click += (s, e) => SetTool(Tool.Select, null);
-            foreach (var tool in Markups)
+            foreach (var t in Markups)
             {
-                var t = tool;
                 var button = Btn(t.Glyph, t.Label, false, t.Label + " markup on the current saved view");
                 button.Margin = new System.Windows.Thickness(0, 0, 3, 3);
                 button.Click += (s, e) => SetTool(t.Tool, t.Label);
@@ -47,9 +46,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             var styleRow = new DockPanel { Margin = new System.Windows.Thickness(0, 2, 0, 0), LastChildFill = true };
             var style = new WrapPanel();
             style.Children.Add(Label("Color", Sub, new System.Windows.Thickness(0, 0, 6, 0)));
-            foreach (var swatch in Swatches)
+            foreach (var s in Swatches)
             {
-                var s = swatch;
                 var button = new Button
                 {
                     Width = 22, Height = 22,
@@ -120,12 +118,11 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             };
             _majorBox.SelectionChanged += (s, e) => { if (!_syncingMarkups && _majorBox.SelectedItem != null) SetCloud(); };
             _minorBox.SelectionChanged += (s, e) => { if (!_syncingMarkups && _minorBox.SelectedItem != null) SetCloud(); };
-            var cloudGrid = _cloudGrid;
             // The cloud grid must be added before the color and thickness panel. With
             // LastChildFill, the right-docked grid takes its width first and the last child gets
             // what is left.
-            DockPanel.SetDock(cloudGrid, System.Windows.Controls.Dock.Right);
-            styleRow.Children.Add(cloudGrid);
+            DockPanel.SetDock(_cloudGrid, System.Windows.Controls.Dock.Right);
+            styleRow.Children.Add(_cloudGrid);
             styleRow.Children.Add(style);   // the color and thickness fill what is left
             FitCloudControls(true);
             // The row's width changes when the panel is resized, so the cloud controls are laid

@@ -74,9 +74,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             var sel = SelectedMarkups();
             var single = sel.Count == 1 ? sel[0].Kind.ToLowerInvariant() : sel.Count + " markups";
             var color = item("Color", "\uE790", null);
-            foreach (var sw in Swatches)
+            foreach (var s in Swatches)
             {
-                var s = sw;
                 var mi = item(s.Item1, null, () => EditMarkups(m => RedlineJson.SetColor(m, s.Item2.R, s.Item2.G, s.Item2.B), "Recolored to " + s.Item1));
                 mi.Icon = new Border { Width = 12, Height = 12, Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(s.Item2.R, s.Item2.G, s.Item2.B)), BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1) };
                 color.Items.Add(mi);
