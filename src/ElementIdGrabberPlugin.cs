@@ -553,7 +553,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
                 return;
             }
 
-            ScanResult scan = IdResolver.Scan(selection, 5000);
+            ScanResult scan = IdResolver.Scan(selection, IdResolver.MaxItems);
             // The note is added only when the scan reports Capped, and is built from the Scanned
             // and Selected counts.
             string cap = scan.Capped ? IdFormat.CapNote(scan.Scanned, scan.Selected) : null;

@@ -76,8 +76,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             var color = item("Color", "\uE790", null);
             foreach (var s in Swatches)
             {
-                var mi = item(s.Item1, null, () => EditMarkups(m => RedlineJson.SetColor(m, s.Item2.R, s.Item2.G, s.Item2.B), "Recolored to " + s.Item1));
-                mi.Icon = new Border { Width = 12, Height = 12, Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(s.Item2.R, s.Item2.G, s.Item2.B)), BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1) };
+                var mi = item(s.Name, null, () => EditMarkups(m => RedlineJson.SetColor(m, s.Color.R, s.Color.G, s.Color.B), "Recolored to " + s.Name));
+                mi.Icon = new Border { Width = 12, Height = 12, Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(s.Color.R, s.Color.G, s.Color.B)), BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1) };
                 color.Items.Add(mi);
             }
             menu.Items.Add(color);
@@ -155,10 +155,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
 
         private void ShowDefaultStyle()
         {
-            foreach (var sw in _swatchButtons)
+            foreach (var (b, color) in _swatchButtons)
             {
-                var b = sw.Item1;
-                var color = sw.Item2;
                 var current = color.R == _newColor.R && color.G == _newColor.G && color.B == _newColor.B;
                 b.BorderBrush = new SolidColorBrush(current ? Gold : Steel);
                 b.BorderThickness = new Thickness(current ? 3 : 1);
@@ -183,14 +181,14 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
             if (rgb.Length == 3 && byte.TryParse(rgb[0], out r) && byte.TryParse(rgb[1], out g) && byte.TryParse(rgb[2], out b))
                 return Color.FromArgb(r, g, b);
             foreach (var sw in Swatches)
-                if (string.Equals(sw.Item1, s, StringComparison.OrdinalIgnoreCase)) return sw.Item2;
+                if (string.Equals(sw.Name, s, StringComparison.OrdinalIgnoreCase)) return sw.Color;
             return fallback;
         }
 
         private static string ColorName(Color c)
         {
             foreach (var sw in Swatches)
-                if (sw.Item2.R == c.R && sw.Item2.G == c.G && sw.Item2.B == c.B) return sw.Item1;
+                if (sw.Color.R == c.R && sw.Color.G == c.G && sw.Color.B == c.B) return sw.Name;
             // For a non-swatch color, e.g. 230,180,34 gives "#E6B422".
             return "#" + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2");
         }
