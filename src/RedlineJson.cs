@@ -167,7 +167,7 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         static void SetChannel(Dictionary<string, object> d, string[] names, byte v, bool unit)
         {
             string k = Key(d, names) ?? names[0];
-            d[k] = unit ? (object)Math.Round(v / 255.0, 6) : (object)v;
+            d[k] = unit ? Math.Round(v / 255.0, 6) : (object)v;
         }
 
         /// Returns r,g,b as byte-scale doubles and reports whether the source
