@@ -203,7 +203,8 @@ namespace FENTAREN.Navisworks.ElementIdGrabber
         // Navisworks' redline tools.
         private static bool IsRedline(Tool t)
         {
-            return t >= Tool.RedlineFreehand && t <= Tool.RedlineTag && t != Tool.RedlineErase;
+            var n = (int)t;
+            return n >= 200 && n <= 208 && n != 207;
         }
 
         private void AfterToolChange()
